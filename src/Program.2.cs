@@ -224,21 +224,21 @@ app.MapGet("/api/runner/orders", async (
     // Only orders still waiting for a runner or a counter-offer appear in the hall; accepted and
     // finished orders never do.
     var query = db.Orders
-        .Where(o => o.Status == OrderStatus.pending_accept || o.Status == OrderStatus.pending_counter);
+        .Where(o => o.Status == OrderStatus.Pending || o.Status == OrderStatus.pending_counter);
 
     if (!string.IsNullOrEmpty(type))
     {
         // An unrecognised or wrongly cased type is dropped silently and all open orders come back
         // unfiltered, never an error or an empty list.
         if (Enum.TryParse<OrderType>(type, out var t))
-            query = query.Where(o => o.Type == t);
+            query = query.Where(o => o.OrderType == t);
     }
 
     // Any sort value other than the two known keys, including null, falls back to newest first by
     // CreatedAt.
     query = sort switch
     {
-        "price_asc" => query.OrderBy(o => o.PriceYuan),
+        "price_asc" => query.OrderBy(o => o.Commission),
         "time_asc" => query.OrderBy(o => o.DeadlineAt),
         _ => query.OrderByDescending(o => o.CreatedAt)
     };
@@ -259,11 +259,11 @@ app.MapGet("/api/runner/orders", async (
     var results = orders.Select(o => new OrderHallItemResponse
     {
         Id = o.Id,
-        OrderCode = o.OrderCode,
-        Type = o.Type.ToString(),
-        PickupAddress = o.PickupAddress,
-        DeliveryAddress = o.DeliveryAddress,
-        PriceYuan = o.PriceYuan,
+        OrderNo = o.OrderNo,
+        OrderType = o.OrderType.ToString(),
+        PickupLocation = o.PickupLocation,
+        DeliveryLocation = o.DeliveryLocation,
+        Commission = o.Commission,
         Remark = o.Remark,
         Status = o.Status.ToString(),
         CreatedAt = o.CreatedAt,

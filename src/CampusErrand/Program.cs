@@ -19,7 +19,7 @@ namespace CampusErrand
             // 数据库
             var connectionString = builder.Configuration.GetConnectionString("DefaultConnection");
             builder.Services.AddDbContext<AppDbContext>(options =>
-                options.UseSqlServer(connectionString));
+                options.UseMySql(connectionString, ServerVersion.AutoDetect(connectionString)));
 
             // Redis 缓存
             builder.Services.AddStackExchangeRedisCache(options =>
@@ -83,6 +83,7 @@ namespace CampusErrand
                 var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
                 if (db.Database.IsRelational() && !(db.Database.ProviderName?.Contains("InMemory") ?? false))
                 {
+                    db.Database.EnsureCreated();
                     db.Database.Migrate();
                 }
             }
@@ -188,7 +189,7 @@ namespace CampusErrand
                 var todayOrders = await db.Orders.CountAsync(o => o.CreatedAt.Date == today);
                 var totalUsers = await db.Users.CountAsync();
                 var pendingCertifications = await db.RunnerCertifications.CountAsync(c => c.Status == CertificationStatus.Pending);
-                var pendingAppeals = await db.Appeals.CountAsync(a => db.Orders.Any(o => o.Id == a.OrderId && o.Status == OrderStatus.Appealing));
+                var pendingAppeals = await db.Orders.CountAsync(o => o.Status == OrderStatus.Appealing);
                 var totalShops = await db.Shops.CountAsync();
                 var enabledShops = await db.Shops.CountAsync(s => s.IsEnabled);
 
@@ -680,6 +681,7 @@ namespace CampusErrand
                         Commission = o.Commission,
                         GoodsAmount = o.GoodsAmount,
                         TotalAmount = o.TotalAmount,
+                        IsReviewed = o.IsReviewed,
                         CreatedAt = o.CreatedAt,
                         AcceptedAt = o.AcceptedAt,
                         CompletedAt = o.CompletedAt
@@ -735,6 +737,7 @@ namespace CampusErrand
                         Commission = o.Commission,
                         GoodsAmount = o.GoodsAmount,
                         TotalAmount = o.TotalAmount,
+                        IsReviewed = o.IsReviewed,
                         CreatedAt = o.CreatedAt,
                         AcceptedAt = o.AcceptedAt,
                         CompletedAt = o.CompletedAt
@@ -1529,6 +1532,7 @@ namespace CampusErrand
                     OrderId = review.OrderId,
                     RunnerId = review.RunnerId,
                     Rating = review.Rating,
+                    Content = review.Content,
                     ScoreChange = review.ScoreChange,
                     IsDisabled = review.IsDisabled,
                     CreatedAt = review.CreatedAt

@@ -45,7 +45,7 @@ public partial class AdminController(AppDbContext db) : ControllerBase
         // 按角色筛选
         if (!string.IsNullOrEmpty(roleType) && Enum.TryParse<UserRole>(roleType, true, out var roleValue))
         {
-            query = query.Where(u => u.RoleType == roleValue);
+            query = query.Where(u => u.Role == roleValue);
         }
 
         // 按封禁状态筛选
@@ -67,7 +67,7 @@ public partial class AdminController(AppDbContext db) : ControllerBase
                 u.LoginAccount,
                 u.SchoolCode,
                 u.IsBanned,
-                RoleType = (int)u.RoleType,
+                RoleType = (int)u.Role,
                 u.RunnerScore,
                 HasRunnerCertification = db.RunnerCertifications.Any(c => c.UserId == u.Id && c.Status == RunnerCertificationStatus.Approved),
                 u.CreatedAt
@@ -295,7 +295,7 @@ public partial class AdminController(AppDbContext db) : ControllerBase
             .Select(x => new
             {
                 x.Cert.UserId,
-                x.Cert.UserName,
+                UserName = x.Cert.RealName,
                 x.User.Phone,
                 x.Cert.StudentId,
                 x.Cert.School,
@@ -307,7 +307,7 @@ public partial class AdminController(AppDbContext db) : ControllerBase
                 x.Cert.HealthCommitment,
                 x.Cert.SafetyCommitment,
                 x.Cert.CreatedAt,
-                x.Cert.VerifiedAt,
+                VerifiedAt = x.Cert.ReviewedAt,
                 x.Cert.VerifiedBy,
                 x.Cert.RejectReason
             })
@@ -334,12 +334,12 @@ public partial class AdminController(AppDbContext db) : ControllerBase
         cert.Status = RunnerCertificationStatus.Approved;
         cert.RejectReason = null;
         cert.VerifiedBy = adminId;
-        cert.VerifiedAt = DateTime.UtcNow;
+        cert.ReviewedAt = DateTime.UtcNow;
 
         var user = await db.Users.FirstOrDefaultAsync(x => x.Id == userId);
         if (user != null)
         {
-            user.RoleType = UserRole.RunnerCertified;
+            user.Role = UserRole.RunnerCertified;
             user.RunnerCertifyStatus = RunnerCertificationStatus.Approved;
         }
 
@@ -350,7 +350,7 @@ public partial class AdminController(AppDbContext db) : ControllerBase
             message = "跑腿认证已通过",
             userId = cert.UserId,
             status = cert.Status,
-            verifiedAt = cert.VerifiedAt,
+            verifiedAt = cert.ReviewedAt,
             verifiedBy = adminId
         });
     }

@@ -53,7 +53,7 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
         var items = await db.AppAnnouncements
             .Where(x => x.Status == 1)
             .Where(x => x.TargetScope != "login" || user != null)
-            .Where(x => x.TargetScope != "staff" || (user != null && user.RoleType == UserRole.Staff))
+            .Where(x => x.TargetScope != "staff" || (user != null && user.Role == UserRole.Staff))
             .OrderByDescending(x => x.IsPinned)
             .ThenByDescending(x => x.PublishAt)
             .ThenByDescending(x => x.Id)
@@ -93,16 +93,14 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
                 .OrderByDescending(i => i.CreatedAt)
                 .Select(i => (int?)EF.Functions.DateDiffSecond(i.CreatedAt, DateTime.UtcNow))
                 .FirstOrDefault(),
-            wasRead = db.AppAnnouncements
-                .Where(item => item.Id == a.Id)
-                .Where(item => item.EngagementType == "none")
-                .Select(item => false)
-                .FirstOrDefault(),
-            wasAudited = db.AppAnnouncements
-                .Where(item => item.Id == a.Id)
-                .Where(item => item.EngagementType == "none")
-                .Select(item => false)
-                .FirstOrDefault()
+            wasRead = db.SystemLogs
+                .Where(l => l.UserId == userId)
+                .Where(l => l.EventType == "announcement_view" || l.EventType == "engagement_view")
+                .Any(l => l.Detail == $"公告ID：{a.Id}" || l.Detail == $"annId={a.Id}"),
+            wasAudited = db.SystemLogs
+                .Where(l => l.UserId == userId)
+                .Where(l => l.EventType == "announcement_audit" || l.EventType == "engagement_audit")
+                .Any(l => l.Detail == $"公告ID：{a.Id}" || l.Detail == $"annId={a.Id}")
         });
         return Ok(data);
     }
@@ -381,7 +379,7 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
             return Unauthorized(new { message = "未授权" });
 
         var admin = await db.Users.FirstOrDefaultAsync(x => x.Id == currentUserId.Value);
-        if (admin == null || admin.RoleType != UserRole.Admin)
+        if (admin == null || admin.Role != UserRole.Admin)
             return StatusCode(403, new { message = "需要管理员权限" });
 
         return Ok(new { message = "推荐用户已更新（暂未持久化）", ids = request.Ids ?? [] });
@@ -392,7 +390,7 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
     {
         var today = DateTime.Today;
         var monthStart = new DateTime(today.Year, today.Month, 1);
-        var withdrawPendingStatuses = new[]
+        var withdrawPendingStatuses = new List<WalletWithdrawStatus>
         {
             WalletWithdrawStatus.Pending,
             WalletWithdrawStatus.ManualReview,

@@ -64,7 +64,7 @@ public partial class OrderController(AppDbContext db, ILogger<OrderController> l
             PickupPlatform = request.PickupPlatform,
             PickupCode = request.PickupCode,
             PickupLocation = request.PickupLocation,
-            ContactPhone = request.ContactPhone,
+            Phone = request.ContactPhone,
             ReceiveCode = request.ReceiveCode,
             Commission = request.Commission,
             EstimatedTime = request.EstimatedTime,
@@ -197,7 +197,7 @@ public partial class OrderController(AppDbContext db, ILogger<OrderController> l
             order.PickupPlatform,
             order.PickupCode,
             order.PickupLocation,
-            order.ContactPhone,
+            ContactPhone = order.Phone,
             order.ReceiveCode,
             // 费用信息
             order.Commission,
@@ -267,7 +267,7 @@ public partial class OrderController(AppDbContext db, ILogger<OrderController> l
         var user = await db.Users.AsNoTracking().FirstOrDefaultAsync(x => x.Id == userId);
         if (!VirtualPhoneHelper.IsTest(user?.Phone))
         {
-            var certification = await db.RunnerCertifications.FirstOrDefaultAsync(x => x.UserId == userId);
+            var certification = await db.RunnerCertifications.FirstOrDefaultAsync(x => x.UserId == userId && x.Status == RunnerCertificationStatus.Approved);
             if (certification?.Status != RunnerCertificationStatus.Approved)
             {
                 return BadRequest(new { message = "接单前需先完成跑腿认证", code = "RUNNER_CERT_REQUIRED" });

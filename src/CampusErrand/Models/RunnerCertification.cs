@@ -30,6 +30,33 @@ public class RunnerCertification
     /// </summary>
     public DateTime? ReviewedAt { get; set; }
 
+    [MaxLength(32)]
+    public string? StudentId { get; set; }
+
+    [MaxLength(64)]
+    public string? School { get; set; }
+
+    [MaxLength(64)]
+    public string? Major { get; set; }
+
+    [MaxLength(16)]
+    public string? GradeLevel { get; set; }
+
+    public bool HealthCommitment { get; set; }
+
+    public bool SafetyCommitment { get; set; }
+
+    /// <summary>
+    /// Id of the staff member who reviewed it.
+    /// </summary>
+    public int? VerifiedBy { get; set; }
+
+    [MaxLength(256)]
+    public string? RejectReason { get; set; }
+
+    [NotMapped]
+    public string StatusText => Status.ToString();
+
 
     [ForeignKey("UserId")]
     public User? User { get; set; }

@@ -31,6 +31,21 @@ public class Shop
 
     public bool IsEnabled { get; set; } = true;
 
+    [MaxLength(32)]
+    public string ManagerName { get; set; } = string.Empty;
+
+    [MaxLength(20)]
+    public string Phone { get; set; } = string.Empty;
+
+    [Column(TypeName = "decimal(10,2)")]
+    public decimal DeliveryFee { get; set; }
+
+    [MaxLength(256)]
+    public string AddressPreview { get; set; } = string.Empty;
+
+    [MaxLength(64)]
+    public string WechatId { get; set; } = string.Empty;
+
 
     /// <summary>
     /// Start as empty collections, so a new Shop never holds null here.

@@ -8,7 +8,7 @@ namespace CampusErrand.Workers;
 public class PaymentQueryWorker(
     ILogger<PaymentQueryWorker> logger,
     IServiceProvider services,
-    IConfiguration configuration)
+    IConfiguration configuration) : BackgroundService
 {
     private readonly bool _enabled = configuration.GetValue<bool?>("CampusErrand:WorkersEnabled") ?? false;
     private static readonly SemaphoreSlim Signal = new(0);
@@ -16,7 +16,7 @@ public class PaymentQueryWorker(
 
     public static void Wake() => Signal.Release();
 
-    public async Task ExecuteAsync(CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         if (!_enabled) { logger.LogInformation("Worker 禁用"); await Task.Delay(-1, stoppingToken); return; }
         while (!stoppingToken.IsCancellationRequested)

@@ -202,6 +202,26 @@ public class OrderResponse
 
 public class OrderHallItemResponse
 {
+    public OrderHallItemResponse() { }
+
+    public OrderHallItemResponse(int id, string orderNo, int ownerId, string orderType, string itemName,
+        string? pickupLocation, string deliveryLocation, string? remark, decimal commission, DateTime createdAt,
+        int shopCount, int dishCount)
+    {
+        Id = id;
+        OrderNo = orderNo;
+        OwnerId = ownerId;
+        OrderType = orderType;
+        ItemName = itemName;
+        PickupLocation = pickupLocation;
+        DeliveryLocation = deliveryLocation;
+        Remark = remark;
+        Commission = commission;
+        CreatedAt = createdAt;
+        ShopCount = shopCount;
+        DishItemCount = dishCount;
+    }
+
     public int Id { get; set; }
     public string OrderNo { get; set; } = string.Empty;
     public string OrderType { get; set; } = string.Empty;
@@ -215,11 +235,11 @@ public class OrderHallItemResponse
     public int? ShopCount { get; set; }
     public int? DishItemCount { get; set; }
     public DateTime CreatedAt { get; set; }
-}
-
-public class CompleteOrderRequest
-{
-    public string? CompletionProof { get; set; }
+    public int OwnerId { get; set; }
+    public DateTime? AcceptedAt { get; set; }
+    public DateTime? CompletedAt { get; set; }
+    public DateTime? DeadlineAt { get; set; }
+    public int BidCount { get; set; }
 }
 
 public class OrderListItemResponse

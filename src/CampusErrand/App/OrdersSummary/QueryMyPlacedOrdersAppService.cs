@@ -1,0 +1,22 @@
+namespace CampusErrand.App.OrdersSummary;
+
+using CampusErrand.Data;
+using CampusErrand.Models;
+using CampusErrand.Models.Dtos;
+using CampusErrand.Models.Extensions;
+using Microsoft.EntityFrameworkCore;
+
+public static class QueryMyPlacedOrdersAppService
+{
+    /// <summary>
+    /// Orders placed and not yet taken (Pending), newest first, each with a link to its details.
+    /// </summary>
+    public static async Task<List<OrderSummaryResponse>> ExecuteAsync(AppDbContext db, string baseUrl)
+    {
+        var orders = await db.Orders
+            .Where(o => o.Status == OrderStatus.Pending)
+            .OrderByDescending(o => o.CreatedAt)
+            .ToListAsync();
+        return orders.Select(o => o.ToSummary(baseUrl)).ToList();
+    }
+}

@@ -1,0 +1,7 @@
+namespace CampusErrand.Hubs.OrderHub;
+
+using Microsoft.AspNetCore.SignalR;
+
+public class OrderHub : Hub
+{
+}

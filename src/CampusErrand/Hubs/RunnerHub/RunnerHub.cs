@@ -1,0 +1,7 @@
+namespace CampusErrand.Hubs.RunnerHub;
+
+using Microsoft.AspNetCore.SignalR;
+
+public class RunnerHub : Hub
+{
+}

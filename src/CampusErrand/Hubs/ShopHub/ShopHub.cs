@@ -1,0 +1,7 @@
+namespace CampusErrand.Hubs.ShopHub;
+
+using Microsoft.AspNetCore.SignalR;
+
+public class ShopHub : Hub
+{
+}
