@@ -5,104 +5,19 @@ using CampusErrand.Data;
 using CampusErrand.Models;
 using CampusErrand.Models.Dtos;
 using Microsoft.EntityFrameworkCore;
+using Services = CampusErrand.Services;
 
-namespace CampusErrand
-{
     public partial class Program
     {
-        private static void Main(string[] args)
+        private static void MapMiniProgramApi(WebApplication app)
         {
-            var builder = WebApplication.CreateBuilder(args);
-
-            // ==================== 服务配置 ====================
-
-            // 数据库
-            var connectionString = builder.Configuration.GetConnectionString("DefaultConnection");
-            builder.Services.AddDbContext<AppDbContext>(options =>
-                options.UseMySql(connectionString, ServerVersion.AutoDetect(connectionString)));
-
-            // Redis 缓存
-            builder.Services.AddStackExchangeRedisCache(options =>
-            {
-                options.Configuration = builder.Configuration["Redis:Configuration"];
-                options.InstanceName = "CampusErrand:";
-            });
-
-            // JWT 认证
-            var jwtConfig = builder.Configuration.GetSection("Jwt");
-            var secretKey = Encoding.UTF8.GetBytes(jwtConfig["Secret"]!);
-            builder.Services.AddAuthentication(options =>
-            {
-                options.DefaultAuthenticateScheme = "Bearer";
-                options.DefaultChallengeScheme = "Bearer";
-            })
-            .AddJwtBearer(options =>
-            {
-                options.TokenValidationParameters = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
-                {
-                    ValidateIssuer = true,
-                    ValidateAudience = true,
-                    ValidateLifetime = true,
-                    ValidateIssuerSigningKey = true,
-                    ValidIssuer = jwtConfig["Issuer"],
-                    ValidAudience = jwtConfig["Audience"],
-                    IssuerSigningKey = new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(secretKey),
-                    ClockSkew = TimeSpan.Zero
-                };
-            });
-
-            // 授权策略
-            builder.Services.AddAuthorizationBuilder()
-                .AddPolicy("AdminOnly", policy => policy.RequireRole("Admin"))
-                .AddPolicy("UserOrAdmin", policy => policy.RequireRole("User", "Runner", "Admin"));
-
-            // CORS
-            builder.Services.AddCors(options =>
-            {
-                options.AddDefaultPolicy(policy =>
-                {
-                    policy.AllowAnyOrigin()
-                          .AllowAnyMethod()
-                          .AllowAnyHeader();
-                });
-            });
-
-            // 服务注册
-            builder.Services.AddSingleton<Services.JwtService>();
-            builder.Services.AddHttpClient<Services.IWeChatService, Services.WeChatService>();
-
-            // OpenAPI / Swagger
-            builder.Services.AddOpenApi();
-
-            // ==================== 构建应用 ====================
-            var app = builder.Build();
-
-            // ==================== 数据库迁移 ====================
-            using (var scope = app.Services.CreateScope())
-            {
-                var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-                if (db.Database.IsRelational() && !(db.Database.ProviderName?.Contains("InMemory") ?? false))
-                {
-                    db.Database.EnsureCreated();
-                    db.Database.Migrate();
-                }
-            }
-
             // ==================== 中间件管道 ====================
 
             // 开发环境使用 Swagger
             if (app.Environment.IsDevelopment())
             {
                 app.MapOpenApi("/openapi/{documentName}.json");
-                app.UseSwaggerUI(options =>
-                {
-                    options.SwaggerEndpoint("/openapi/v1.json", "校园跑腿 API v1");
-                });
             }
-
-            app.UseCors();
-            app.UseAuthentication();
-            app.UseAuthorization();
 
             // ==================== 公开接口 ====================
 
@@ -951,20 +866,7 @@ namespace CampusErrand
 
             // ==================== ShopBanner 管理接口 ====================
 
-            app.MapGet("/api/admin/shops/{shopId}/banners", async (int shopId, AppDbContext db) =>
-            {
-                var banners = await db.ShopBanners
-                    .Where(b => b.ShopId == shopId)
-                    .OrderBy(b => b.SortOrder)
-                    .Select(b => new ShopBannerResponse
-                    {
-                        Id = b.Id,
-                        ImageUrl = b.ImageUrl,
-                        SortOrder = b.SortOrder
-                    })
-                    .ToListAsync();
-                return Results.Ok(banners);
-            }).RequireAuthorization("AdminOnly");
+            app.MapGet("/api/admin/shops/{shopId}/banners", GetShopBannersAsync).RequireAuthorization("AdminOnly");
 
             app.MapPost("/api/admin/shops/{shopId}/banners", async (int shopId, ShopBannerRequest request, AppDbContext db) =>
             {
@@ -1002,22 +904,7 @@ namespace CampusErrand
 
             // ==================== Dish 管理接口 ====================
 
-            app.MapGet("/api/admin/shops/{shopId}/dishes", async (int shopId, AppDbContext db) =>
-            {
-                var dishes = await db.Dishes
-                    .Where(d => d.ShopId == shopId)
-                    .Select(d => new DishResponse
-                    {
-                        Id = d.Id,
-                        ShopId = d.ShopId,
-                        Name = d.Name,
-                        Photo = d.Photo,
-                        Price = d.Price,
-                        IsEnabled = d.IsEnabled
-                    })
-                    .ToListAsync();
-                return Results.Ok(dishes);
-            }).RequireAuthorization("AdminOnly");
+            app.MapGet("/api/admin/shops/{shopId}/dishes", GetShopDishesAsync).RequireAuthorization("AdminOnly");
 
             app.MapPost("/api/admin/shops/{shopId}/dishes", async (int shopId, DishRequest request, AppDbContext db) =>
             {
@@ -1195,35 +1082,7 @@ namespace CampusErrand
             }).RequireAuthorization();
 
             // 获取认证列表（Admin）
-            app.MapGet("/api/admin/certifications", async (
-                string? status,
-                AppDbContext db) =>
-            {
-                var query = db.RunnerCertifications.AsQueryable();
-                if (!string.IsNullOrEmpty(status) && Enum.TryParse<CertificationStatus>(status, true, out var parsedStatus))
-                {
-                    query = query.Where(c => c.Status == parsedStatus);
-                }
-
-                var certifications = await query
-                    .Include(c => c.User)
-                    .OrderByDescending(c => c.CreatedAt)
-                    .Select(c => new CertificationResponse
-                    {
-                        Id = c.Id,
-                        UserId = c.UserId,
-                        UserNickname = c.User.Nickname,
-                        UserPhone = c.User.Phone,
-                        RealName = c.RealName,
-                        Phone = c.Phone,
-                        Status = c.Status.ToString(),
-                        CreatedAt = c.CreatedAt,
-                        ReviewedAt = c.ReviewedAt
-                    })
-                    .ToListAsync();
-
-                return Results.Ok(certifications);
-            }).RequireAuthorization("AdminOnly");
+            app.MapGet("/api/admin/certifications", GetCertificationsAsync).RequireAuthorization("AdminOnly");
 
             // 审核认证（Admin）
             app.MapPut("/api/admin/certifications/{id}", async (
@@ -1273,14 +1132,6 @@ namespace CampusErrand
             }).RequireAuthorization("AdminOnly");
 
             // ==================== 跑腿接单管理接口 ====================
-
-            // 跑腿大厅（需认证）
-            app.MapGet("/api/orders/hall", async (
-                HttpContext httpContext,
-                AppDbContext db) =>
-            {
-                return Results.Ok(new List<object>());
-            }).RequireAuthorization();
 
             // 跑腿接单（需认证 + 已认证）
             app.MapPost("/api/orders/{id}/accept", async (
@@ -1542,32 +1393,6 @@ namespace CampusErrand
             }).RequireAuthorization();
 
             // ==================== 管理后台评价管理 ====================
-
-            // 获取评价列表（Admin）
-            app.MapGet("/api/admin/reviews", async (
-                int? runnerId,
-                AppDbContext db) =>
-            {
-                var query = db.Reviews.AsQueryable();
-                if (runnerId.HasValue) query = query.Where(r => r.RunnerId == runnerId.Value);
-
-                var reviews = await query
-                    .OrderByDescending(r => r.CreatedAt)
-                    .Select(r => new ReviewResponse
-                    {
-                        Id = r.Id,
-                        OrderId = r.OrderId,
-                        RunnerId = r.RunnerId,
-                        Rating = r.Rating,
-                        Content = r.Content,
-                        ScoreChange = r.ScoreChange,
-                        IsDisabled = r.IsDisabled,
-                        CreatedAt = r.CreatedAt
-                    })
-                    .ToListAsync();
-
-                return Results.Ok(reviews);
-            }).RequireAuthorization("AdminOnly");
 
             // 禁用评价（Admin）
             app.MapPut("/api/admin/reviews/{id}/disable", async (int id, AppDbContext db) =>
@@ -2230,46 +2055,6 @@ namespace CampusErrand
                 return Results.Ok(new { id = user.Id, nickname = user.Nickname, phone = user.Phone, runnerScore = user.RunnerScore, isBanned = user.IsBanned });
             }).RequireAuthorization("AdminOnly");
 
-            // 订单列表（Admin，支持状态/类型筛选）
-            app.MapGet("/api/admin/orders", async (string? status, string? orderType, AppDbContext db) =>
-            {
-                var query = db.Orders.AsQueryable();
-                if (!string.IsNullOrEmpty(status) && Enum.TryParse<OrderStatus>(status, true, out var parsedStatus))
-                    query = query.Where(o => o.Status == parsedStatus);
-                if (!string.IsNullOrEmpty(orderType) && Enum.TryParse<OrderType>(orderType, true, out var parsedOrderType))
-                    query = query.Where(o => o.OrderType == parsedOrderType);
-
-                var orders = await query
-                    .Include(o => o.Owner)
-                    .Include(o => o.Runner)
-                    .Include(o => o.FoodOrderItems)
-                    .OrderByDescending(o => o.CreatedAt)
-                    .Select(o => new
-                    {
-                        id = o.Id,
-                        orderNo = o.OrderNo,
-                        orderType = o.OrderType.ToString(),
-                        status = o.Status.ToString(),
-                        itemName = o.ItemName,
-                        pickupLocation = o.PickupLocation,
-                        deliveryLocation = o.DeliveryLocation,
-                        remark = o.Remark,
-                        ownerId = o.OwnerId,
-                        ownerNickname = o.Owner.Nickname,
-                        runnerId = o.RunnerId,
-                        runnerNickname = o.Runner != null ? o.Runner.Nickname : null,
-                        commission = o.Commission,
-                        goodsAmount = o.GoodsAmount,
-                        totalAmount = o.TotalAmount,
-                        createdAt = o.CreatedAt,
-                        acceptedAt = o.AcceptedAt,
-                        completedAt = o.CompletedAt
-                    })
-                    .ToListAsync();
-
-                return Results.Ok(orders);
-            }).RequireAuthorization("AdminOnly");
-
             // Admin 处理申诉
             app.MapPost("/api/admin/orders/{id}/appeal", async (int id, AppDbContext db) =>
             {
@@ -2390,12 +2175,12 @@ namespace CampusErrand
             }).RequireAuthorization().DisableAntiforgery();
 
             // 配置静态文件服务
-            var uploadPath = Path.Combine(Directory.GetCurrentDirectory(), builder.Configuration.GetValue<string>("Upload:Directory") ?? "uploads");
+            var uploadPath = Path.Combine(Directory.GetCurrentDirectory(), app.Configuration.GetValue<string>("Upload:Directory") ?? "uploads");
             Directory.CreateDirectory(uploadPath);
             app.UseStaticFiles(new Microsoft.AspNetCore.Builder.StaticFileOptions
             {
                 FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(uploadPath),
-                RequestPath = "/" + (builder.Configuration.GetValue<string>("Upload:Directory") ?? "uploads")
+                RequestPath = "/" + (app.Configuration.GetValue<string>("Upload:Directory") ?? "uploads")
             });
 
             // ==================== 系统配置管理接口 ====================
@@ -2524,8 +2309,5 @@ namespace CampusErrand
                 var token = jwtService.GenerateToken(admin.Id, admin.Role.ToString());
                 return Results.Ok(new { token });
             });
-
-            app.Run();
         }
     }
-}

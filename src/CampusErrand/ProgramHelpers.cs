@@ -1,5 +1,3 @@
-namespace CampusErrand;
-
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 using CampusErrand.Data;

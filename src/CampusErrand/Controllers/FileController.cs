@@ -27,7 +27,7 @@ public class FileController : ControllerBase
     [AllowAnonymous]
     [HttpPost("upload")]
     [RequestFormLimits(MultipartBodyLengthLimit = 10485760)]
-    public async Task<IActionResult> UploadImage([FromForm] IFormFile file)
+    public async Task<IActionResult> UploadImage(IFormFile file)
     {
         if (file == null || file.Length == 0)
         {
