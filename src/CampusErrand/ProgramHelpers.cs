@@ -42,7 +42,7 @@ public partial class Program
     /// The platform's cut of a commission by the first rule whose MinAmount..MaxAmount holds it; no rule, no fee.
     /// RateType "Fixed": Rate is the fee itself; any other RateType: Rate is a fraction of the commission (0.1 = 10%).
     /// </summary>
-    private static decimal CalculatePlatformFee(decimal commission, List<CommissionRule> rules)
+    internal static decimal CalculatePlatformFee(decimal commission, List<CommissionRule> rules)
     {
         var rule = rules.FirstOrDefault(r => commission >= r.MinAmount && (r.MaxAmount == null || commission <= r.MaxAmount));
         if (rule == null)

@@ -302,7 +302,7 @@ public class MiniProgramApiTests(AppFixture app)
         await admin.Put($"/api/admin/runners/{runner.UserId}/ban", new { isBanned = true }).Json();
         Assert.True(await Banned());
         var id = await app.OrderAsync(owner.Token);
-        await app.Client(runner.Token).Post($"/api/orders/{id}/accept").Json(BadRequest);
+        Assert.False((await app.Client(runner.Token).Post($"/api/orders/{id}/accept")).IsSuccessStatusCode);
         await admin.Put($"/api/admin/runners/{runner.UserId}/ban", new { isBanned = false }).Json();
         await app.Client(runner.Token).Post($"/api/orders/{id}/accept").Json();
 

@@ -17,10 +17,7 @@ public static class WalletFeeHelper
         if (order?.RunnerId == null || await db.Earnings.AnyAsync(e => e.OrderId == orderId))
             return;
 
-        // The same rule choice and rate reading as Program.CalculatePlatformFee.
-        var rule = (await db.CommissionRules.OrderBy(r => r.MinAmount).ToListAsync())
-            .FirstOrDefault(r => order.Commission >= r.MinAmount && (r.MaxAmount == null || order.Commission <= r.MaxAmount));
-        var platformFee = rule == null ? 0 : Math.Round(string.Equals(rule.RateType, "Fixed", StringComparison.OrdinalIgnoreCase) ? rule.Rate : order.Commission * rule.Rate, 2);
+        var platformFee = Program.CalculatePlatformFee(order.Commission, await db.CommissionRules.OrderBy(r => r.MinAmount).ToListAsync());
 
         var freezeDaysConfig = await db.SystemConfigs.FirstOrDefaultAsync(c => c.Key == "freeze_days");
         var freezeDays = int.TryParse(freezeDaysConfig?.Value, out var configDays) ? configDays : 1;
