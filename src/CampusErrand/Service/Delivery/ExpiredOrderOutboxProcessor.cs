@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 public class ExpiredOrderOutboxProcessor : BackgroundService
 {
     private readonly IServiceScopeFactory _scopeFactory;
-    private readonly ILogger<ExpiredOrderOutboxProcessor> _logger;
+    private readonly ILogger _logger;
 
     public ExpiredOrderOutboxProcessor(IServiceScopeFactory scopeFactory, ILogger<ExpiredOrderOutboxProcessor> logger)
     {
@@ -26,20 +26,12 @@ public class ExpiredOrderOutboxProcessor : BackgroundService
             {
                 using var scope = _scopeFactory.CreateScope();
                 var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-                var now = DateTime.UtcNow;
-                var expired = await db.Orders
-                    .Where(o => o.ShopId == null && o.Status == OrderStatus.Pending && o.DeadlineAt < now)
-                    .ToListAsync(stoppingToken);
-                foreach (var order in expired)
-                {
-                    order.Status = OrderStatus.Cancelled;
-                    order.CancelledAt = now;
-                }
+                await CancelExpiredAsync(db, DateTime.UtcNow, stoppingToken);
                 await db.SaveChangesAsync(stoppingToken);
             }
             catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
             {
-                _logger.LogWarning(ex, "Cancelling expired orders failed");
+                _logger.LogWarning(ex, "Cancelling expired orders failed ({Worker})", GetType().Name);
             }
 
             try
@@ -49,6 +41,18 @@ public class ExpiredOrderOutboxProcessor : BackgroundService
             catch (OperationCanceledException)
             {
             }
+        }
+    }
+
+    protected virtual async Task CancelExpiredAsync(AppDbContext db, DateTime now, CancellationToken stoppingToken)
+    {
+        var expired = await db.Orders
+            .Where(o => o.ShopId == null && o.Status == OrderStatus.Pending && o.DeadlineAt < now)
+            .ToListAsync(stoppingToken);
+        foreach (var order in expired)
+        {
+            order.Status = OrderStatus.Cancelled;
+            order.CancelledAt = now;
         }
     }
 }

@@ -8,53 +8,23 @@ using Microsoft.EntityFrameworkCore;
 /// Once a minute cancels the shop orders that the shop has not accepted (still Pending) past their DeadlineAt,
 /// with their delivery orders that no runner took.
 /// </summary>
-public class ExpiredShopOutboxWorker : BackgroundService
+public class ExpiredShopOutboxWorker(IServiceScopeFactory scopeFactory, ILogger<ExpiredOrderOutboxProcessor> logger)
+    : ExpiredOrderOutboxProcessor(scopeFactory, logger)
 {
-    private readonly IServiceScopeFactory _scopeFactory;
-    private readonly ILogger<ExpiredShopOutboxWorker> _logger;
-
-    public ExpiredShopOutboxWorker(IServiceScopeFactory scopeFactory, ILogger<ExpiredShopOutboxWorker> logger)
+    protected override async Task CancelExpiredAsync(AppDbContext db, DateTime now, CancellationToken stoppingToken)
     {
-        _scopeFactory = scopeFactory;
-        _logger = logger;
-    }
-
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        while (!stoppingToken.IsCancellationRequested)
+        var expired = await db.Orders
+            .Include(o => o.DeliveryOrder)
+            .Where(o => o.ShopId != null && o.Status == OrderStatus.Pending && o.DeadlineAt < now)
+            .ToListAsync(stoppingToken);
+        foreach (var order in expired)
         {
-            try
+            order.Status = OrderStatus.Cancelled;
+            order.CancelledAt = now;
+            if (order.DeliveryOrder?.Status == OrderStatus.Pending)
             {
-                using var scope = _scopeFactory.CreateScope();
-                var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-                var now = DateTime.UtcNow;
-                var expired = await db.Orders
-                    .Include(o => o.DeliveryOrder)
-                    .Where(o => o.ShopId != null && o.Status == OrderStatus.Pending && o.DeadlineAt < now)
-                    .ToListAsync(stoppingToken);
-                foreach (var order in expired)
-                {
-                    order.Status = OrderStatus.Cancelled;
-                    order.CancelledAt = now;
-                    if (order.DeliveryOrder?.Status == OrderStatus.Pending)
-                    {
-                        order.DeliveryOrder.Status = OrderStatus.Cancelled;
-                        order.DeliveryOrder.CancelledAt = now;
-                    }
-                }
-                await db.SaveChangesAsync(stoppingToken);
-            }
-            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
-            {
-                _logger.LogWarning(ex, "Cancelling expired shop orders failed");
-            }
-
-            try
-            {
-                await Task.Delay(TimeSpan.FromMinutes(1), stoppingToken);
-            }
-            catch (OperationCanceledException)
-            {
+                order.DeliveryOrder.Status = OrderStatus.Cancelled;
+                order.DeliveryOrder.CancelledAt = now;
             }
         }
     }
