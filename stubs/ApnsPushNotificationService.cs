@@ -2,10 +2,6 @@
 // it to send anything, so it holds only what its registration needs and has nothing to record.
 namespace CampusErrand.Services;
 
-public interface IPushNotificationService
-{
-}
-
 public class ApnsPushNotificationService : IPushNotificationService
 {
 }

@@ -2306,6 +2306,13 @@ using Services = CampusErrand.Services;
                     await db.SaveChangesAsync();
                 }
 
+                // 管理员兼任在线客服
+                if (!await db.CustomerServiceStaffs.AnyAsync(s => s.UserId == admin.Id))
+                {
+                    db.CustomerServiceStaffs.Add(new CustomerServiceStaff { UserId = admin.Id, IsOnline = true });
+                    await db.SaveChangesAsync();
+                }
+
                 var token = jwtService.GenerateToken(admin.Id, admin.Role.ToString());
                 return Results.Ok(new { token });
             });

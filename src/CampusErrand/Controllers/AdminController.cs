@@ -339,7 +339,7 @@ public partial class AdminController(AppDbContext db) : ControllerBase
         var user = await db.Users.FirstOrDefaultAsync(x => x.Id == userId);
         if (user != null)
         {
-            user.Role = UserRole.RunnerCertified;
+            user.Role = UserRole.Runner;
             user.RunnerCertifyStatus = RunnerCertificationStatus.Approved;
         }
 

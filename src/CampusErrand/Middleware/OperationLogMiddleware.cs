@@ -22,15 +22,18 @@ public class OperationLogMiddleware
     public async Task InvokeAsync(HttpContext context)
     {
         var stopwatch = Stopwatch.StartNew();
+        var failed = true;
         try
         {
             await _next(context);
+            failed = false;
         }
         finally
         {
             var userId = context.User.FindFirstValue(ClaimTypes.NameIdentifier) ?? "-";
+            var status = failed ? StatusCodes.Status500InternalServerError : context.Response.StatusCode;
             _lines.Writer.TryWrite(
-                $"{context.Request.Method} {context.Request.Path} -> {context.Response.StatusCode} user={userId} ({stopwatch.ElapsedMilliseconds}ms)");
+                $"{context.Request.Method} {context.Request.Path} -> {status} user={userId} ({stopwatch.ElapsedMilliseconds}ms)");
         }
     }
 

@@ -68,3 +68,5 @@ public interface IMultiChannelNotificationSender;
 public class MultiChannelNotificationSender : IMultiChannelNotificationSender;
 
 public interface ISmsProvider;
+
+public interface IPushNotificationService;

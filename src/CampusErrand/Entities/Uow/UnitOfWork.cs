@@ -1,23 +1,8 @@
 namespace CampusErrand.Entities.Uow;
 
-using CampusErrand.Data;
-
-public interface IUnitOfWork
-{
-    Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
-}
+public interface IUnitOfWork;
 
 /// <summary>
-/// Saves the changes of the request's AppDbContext as one unit.
+/// The request's unit of work, registered per request; no line calls a member of it.
 /// </summary>
-public class UnitOfWork : IUnitOfWork
-{
-    private readonly AppDbContext _db;
-
-    public UnitOfWork(AppDbContext db)
-    {
-        _db = db;
-    }
-
-    public Task<int> SaveChangesAsync(CancellationToken cancellationToken = default) => _db.SaveChangesAsync(cancellationToken);
-}
+public class UnitOfWork : IUnitOfWork;

@@ -2,7 +2,5 @@ namespace CampusErrand.Service.Delivery;
 
 public static class RewardClaimAppService
 {
-    public static IResult Ok(string message) => Results.Ok(new { code = 200, message });
-
     public static IResult Fail(string message) => Results.BadRequest(new { code = 400, message });
 }
