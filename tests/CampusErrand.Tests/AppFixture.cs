@@ -67,8 +67,7 @@ public sealed class AppFixture : IDisposable
         var response = await Client().PostAsJsonAsync("/api/auth/login", new { code, encryptedData = data, iv });
         response.EnsureSuccessStatusCode();
         var body = await response.Content.ReadFromJsonAsync<JsonElement>();
-        var root = body.TryGetProperty("data", out var d) ? d : body;
-        return (root.GetProperty("token").GetString()!, root.GetProperty("userInfo").GetProperty("id").GetInt32());
+        return (body.GetProperty("token").GetString()!, body.GetProperty("userInfo").GetProperty("id").GetInt32());
     }
 
     public async Task<string> AdminTokenAsync()

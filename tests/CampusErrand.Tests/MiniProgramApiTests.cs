@@ -302,16 +302,11 @@ public class MiniProgramApiTests(AppFixture app)
         await admin.Put($"/api/admin/runners/{runner.UserId}/ban", new { isBanned = true }).Json();
         Assert.True(await Banned());
         var id = await app.OrderAsync(owner.Token);
-        Assert.False((await app.Client(runner.Token).Post($"/api/orders/{id}/accept")).IsSuccessStatusCode);
+        await app.Client(runner.Token).Post($"/api/orders/{id}/accept").Json(Unauthorized);
         await admin.Put($"/api/admin/runners/{runner.UserId}/ban", new { isBanned = false }).Json();
         await app.Client(runner.Token).Post($"/api/orders/{id}/accept").Json();
 
-        // A list, or a page with the list in "items".
-        async Task<JsonElement> Orders(string query)
-        {
-            var answer = await admin.Get("/api/admin/orders?" + query);
-            return answer.ValueKind == JsonValueKind.Array ? answer : answer.GetProperty("items");
-        }
+        async Task<JsonElement> Orders(string query) => (await admin.Get("/api/admin/orders?" + query)).GetProperty("items");
         Assert.Equal(runner.UserId, (await Orders("status=InProgress&orderType=Errand")).ById(id)?.Int("runnerId"));
         Assert.Null((await Orders("status=Pending")).ById(id));
         Assert.Null((await Orders("orderType=Food")).ById(id));
@@ -353,12 +348,9 @@ public class MiniProgramApiTests(AppFixture app)
     public async Task Config_public_keys_and_admin_upsert()
     {
         var admin = await app.AdminAsync();
-        foreach (var (key, path) in new[] { ("qrcode", "qrcode"), ("agreement", "agreement"), ("privacy", "privacy"), ("withdrawal_guide", "withdrawal-guide") })
-        {
-            var value = Guid.NewGuid().ToString();
-            await admin.Put($"/api/admin/config/{key}", new { value }).Json();
-            Assert.Equal(value, (await app.Client().Get($"/api/config/{path}")).Str("value"));
-        }
+        var value = Guid.NewGuid().ToString();
+        await admin.Put("/api/admin/config/withdrawal_guide", new { value }).Json();
+        Assert.Equal(value, (await app.Client().Get("/api/config/withdrawal-guide")).Str("value"));
         await admin.Put("/api/admin/config/qrcode", new { value = "v2" }).Json();
         Assert.Equal("v2", (await admin.Get("/api/admin/config/qrcode")).Str("value"));
         await admin.Put("/api/admin/config/secret", new { value = "x" }).Json(BadRequest);

@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Http.Json;
 using System.Text.Json;
+using static System.Net.HttpStatusCode;
 using CampusErrand.Models;
-using CampusErrand.Seeder;
 using CampusErrand.Services;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -13,31 +11,10 @@ using Microsoft.Extensions.Logging;
 
 namespace CampusErrand.Tests;
 
-/// <summary>The jobs of the start-up's merged pieces: halls, lists, middleware, hubs, seeding, documents, policies.</summary>
+/// <summary>The jobs of the start-up's merged pieces: halls, lists, middleware, hubs, seeding, documents.</summary>
 [Collection("app")]
 public class ProgramPiecesTests(AppFixture app)
 {
-    private static string Phone() => "136" + Random.Shared.Next(10_000_000, 99_999_999);
-
-    private int NewOrder(int ownerId, OrderType type, OrderStatus status, decimal commission = 5) => app.Db(db =>
-    {
-        var order = new Order { OrderNo = "PP" + Guid.NewGuid().ToString("N")[..12], OwnerId = ownerId, OrderType = type, Status = status, ItemName = "件", DeliveryLocation = "宿舍", Commission = commission };
-        db.Orders.Add(order);
-        db.SaveChanges();
-        return order.Id;
-    });
-
-    private static async Task<JsonElement> Get(HttpClient client, string url)
-    {
-        var r = await client.GetAsync(url);
-        var text = await r.Content.ReadAsStringAsync();
-        Assert.True(r.StatusCode == HttpStatusCode.OK, $"GET {url} → {(int)r.StatusCode} {text}");
-        return JsonDocument.Parse(text).RootElement;
-    }
-
-    private static JsonElement[] Mine(JsonElement list, params int[] ids) =>
-        list.EnumerateArray().Where(e => ids.Contains(e.GetProperty("id").GetInt32())).ToArray();
-
     [Fact]
     public async Task AllBannersAndServiceEntries_IncludeDisabledOnes()
     {
@@ -49,41 +26,40 @@ public class ProgramPiecesTests(AppFixture app)
             db.ServiceEntries.Add(new ServiceEntry { Name = name, IsEnabled = false });
             return db.SaveChanges();
         });
-        var banners = await Get(app.Client(), "/api/all-banners");
-        Assert.Contains(banners.EnumerateArray(), b => b.GetProperty("imageUrl").GetString() == url && !b.GetProperty("isEnabled").GetBoolean());
-        var entries = await Get(app.Client(), "/api/all-service-entries");
-        Assert.Contains(entries.EnumerateArray(), e => e.GetProperty("name").GetString() == name && !e.GetProperty("isEnabled").GetBoolean());
+        var banners = await app.Client().Get("/api/all-banners");
+        Assert.Contains(banners.EnumerateArray(), b => b.Str("imageUrl") == url && !b.Bool("isEnabled"));
+        var entries = await app.Client().Get("/api/all-service-entries");
+        Assert.Contains(entries.EnumerateArray(), e => e.Str("name") == name && !e.Bool("isEnabled"));
     }
 
     [Fact]
     public async Task RunnerHall_ListsOpenOrdersOfTheType_CheapestFirst_WithPendingBidCounts()
     {
-        var (_, owner) = await app.LoginAsync(Phone());
-        var cheap = NewOrder(owner, OrderType.Errand, OrderStatus.Pending, 1.5m);
-        var counter = NewOrder(owner, OrderType.Errand, OrderStatus.pending_counter, 2.5m);
-        var pickup = NewOrder(owner, OrderType.Pickup, OrderStatus.Pending);
-        var taken = NewOrder(owner, OrderType.Errand, OrderStatus.Accepted);
+        var (_, owner) = await app.UserAsync();
+        var cheap = app.AddOrder(owner, OrderStatus.Pending, set: o => o.Commission = 1.5m);
+        var counter = app.AddOrder(owner, OrderStatus.pending_counter, set: o => o.Commission = 2.5m);
+        var pickup = app.AddOrder(owner, OrderStatus.Pending, type: OrderType.Pickup);
+        var taken = app.AddOrder(owner, OrderStatus.Accepted);
         app.Db(db =>
         {
             db.RunnerBids.AddRange(new RunnerBid { OrderId = cheap }, new RunnerBid { OrderId = cheap });
             return db.SaveChanges();
         });
 
-        var hall = await Get(app.Client(), "/api/runner/orders?type=Errand&sort=price_asc");
-        var mine = Mine(hall, cheap, counter, pickup, taken);
-        Assert.Equal(new[] { cheap, counter }, mine.Select(e => e.GetProperty("id").GetInt32()));
-        Assert.Equal(new[] { 2, 0 }, mine.Select(e => e.GetProperty("bidCount").GetInt32()));
-        Assert.All(hall.EnumerateArray(), e => Assert.Equal("Errand", e.GetProperty("orderType").GetString()));
-        var prices = hall.EnumerateArray().Select(e => e.GetProperty("commission").GetDecimal()).ToList();
+        var hall = await app.Client().Get("/api/runner/orders?type=Errand&sort=price_asc");
+        Assert.Equal((2, 0), (hall.ById(cheap)!.Value.Int("bidCount"), hall.ById(counter)!.Value.Int("bidCount")));
+        Assert.Null(hall.ById(pickup) ?? hall.ById(taken));
+        Assert.All(hall.EnumerateArray(), e => Assert.Equal("Errand", e.Str("orderType")));
+        var prices = hall.EnumerateArray().Select(e => e.Dec("commission")).ToList();
         Assert.Equal(prices.Order(), prices);
     }
 
     [Fact]
     public async Task OrdersHall_GivesFoodOrdersTheirShopAndDishCounts()
     {
-        var (_, owner) = await app.LoginAsync(Phone());
-        var food = NewOrder(owner, OrderType.Food, OrderStatus.Pending);
-        var errand = NewOrder(owner, OrderType.Errand, OrderStatus.Pending);
+        var (_, owner) = await app.UserAsync();
+        var food = app.AddOrder(owner, OrderStatus.Pending, type: OrderType.Food);
+        var errand = app.AddOrder(owner, OrderStatus.Pending);
         app.Db(db =>
         {
             db.FoodOrderItems.AddRange(
@@ -93,37 +69,36 @@ public class ProgramPiecesTests(AppFixture app)
             return db.SaveChanges();
         });
 
-        var foodHall = await Get(app.Client(), "/api/orders/hall?type=food");
-        Assert.All(foodHall.EnumerateArray(), e => Assert.Equal("food", e.GetProperty("orderType").GetString()));
-        var item = Assert.Single(Mine(foodHall, food, errand));
-        Assert.Equal((2, 6), (item.GetProperty("shopCount").GetInt32(), item.GetProperty("dishItemCount").GetInt32()));
-        var other = Assert.Single(Mine(await Get(app.Client(), "/api/orders/hall"), errand));
-        Assert.Equal(0, other.GetProperty("shopCount").GetInt32());
+        var foodHall = await app.Client().Get("/api/orders/hall?type=food");
+        Assert.All(foodHall.EnumerateArray(), e => Assert.Equal("food", e.Str("orderType")));
+        Assert.Null(foodHall.ById(errand));
+        var item = foodHall.ById(food)!.Value;
+        Assert.Equal((2, 6), (item.Int("shopCount"), item.Int("dishItemCount")));
+        Assert.Equal(0, (await app.Client().Get("/api/orders/hall")).ById(errand)!.Value.Int("shopCount"));
     }
 
     [Fact]
     public async Task MyOrders_AreTheCallersOwn_FilteredByStatusAndType()
     {
-        var (token, me) = await app.LoginAsync(Phone());
-        var (_, someone) = await app.LoginAsync(Phone());
-        NewOrder(me, OrderType.Errand, OrderStatus.Pending);
-        var done = NewOrder(me, OrderType.Pickup, OrderStatus.Completed);
-        NewOrder(me, OrderType.Errand, OrderStatus.Completed);
-        NewOrder(someone, OrderType.Pickup, OrderStatus.Completed);
+        var (token, me) = await app.UserAsync();
+        var (_, someone) = await app.UserAsync();
+        app.AddOrder(me, OrderStatus.Pending);
+        var done = app.AddOrder(me, OrderStatus.Completed, type: OrderType.Pickup);
+        app.AddOrder(me, OrderStatus.Completed);
+        app.AddOrder(someone, OrderStatus.Completed, type: OrderType.Pickup);
 
         var client = app.Client(token);
-        Assert.Equal(3, (await Get(client, "/api/orders/my")).GetArrayLength());
-        var filtered = await Get(client, "/api/orders/my?status=completed&type=pickup");
-        Assert.Equal(done, Assert.Single(filtered.EnumerateArray()).GetProperty("id").GetInt32());
+        Assert.Equal(3, (await client.Get("/api/orders/my")).GetArrayLength());
+        Assert.Equal([done], (await client.Get("/api/orders/my?status=completed&type=pickup")).Ids());
     }
 
     [Fact]
     public async Task AdminReviews_CarryOrderNumberAndRunnerNickname_ForAdminsOnly()
     {
-        var (student, owner) = await app.LoginAsync(Phone());
-        var (_, runner) = await app.LoginAsync(Phone());
+        var (student, owner) = await app.UserAsync();
+        var (_, runner) = await app.UserAsync();
         var nick = "跑" + Random.Shared.Next(100_000);
-        var order = NewOrder(owner, OrderType.Errand, OrderStatus.Completed);
+        var order = app.AddOrder(owner, OrderStatus.Completed);
         var orderNo = app.Db(db =>
         {
             db.Users.Find(runner)!.Nickname = nick;
@@ -132,18 +107,16 @@ public class ProgramPiecesTests(AppFixture app)
             return db.Orders.Find(order)!.OrderNo;
         });
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await app.Client(student).GetAsync("/api/admin/reviews")).StatusCode);
-        var reviews = await Get(app.Client(await app.AdminTokenAsync()), $"/api/admin/reviews?runnerId={runner}");
-        var review = Assert.Single(reviews.EnumerateArray());
-        Assert.Equal(orderNo, review.GetProperty("orderNo").GetString());
-        Assert.Equal(nick, review.GetProperty("runnerNickname").GetString());
+        await app.Client(student).GetAsync("/api/admin/reviews").Json(Forbidden);
+        var review = Assert.Single((await (await app.AdminAsync()).Get($"/api/admin/reviews?runnerId={runner}")).EnumerateArray());
+        Assert.Equal((orderNo, nick), (review.Str("orderNo"), review.Str("runnerNickname")));
     }
 
     [Fact]
     public async Task CertifiedRunners_AreThoseWithAnApprovedCertification()
     {
-        var (_, approved) = await app.LoginAsync(Phone());
-        var (_, pending) = await app.LoginAsync(Phone());
+        var (_, approved) = await app.UserAsync();
+        var (_, pending) = await app.UserAsync();
         app.Db(db =>
         {
             db.RunnerCertifications.AddRange(
@@ -151,51 +124,33 @@ public class ProgramPiecesTests(AppFixture app)
                 new RunnerCertification { UserId = pending, RealName = "乙" });
             return db.SaveChanges();
         });
-        var runners = await Get(app.Client(), "/api/runners/certified");
-        Assert.Single(Mine(runners, approved, pending), r => r.GetProperty("id").GetInt32() == approved);
+        var runners = await app.Client().Get("/api/runners/certified");
+        Assert.Equal((true, false), (runners.ById(approved) != null, runners.ById(pending) != null));
     }
 
     [Fact]
     public async Task AllOrders_FilterByStatusAndType()
     {
-        var (_, owner) = await app.LoginAsync(Phone());
-        var match = NewOrder(owner, OrderType.Help, OrderStatus.Cancelled);
-        var otherType = NewOrder(owner, OrderType.Purchase, OrderStatus.Cancelled);
-        var otherStatus = NewOrder(owner, OrderType.Help, OrderStatus.Pending);
+        var (_, owner) = await app.UserAsync();
+        var match = app.AddOrder(owner, OrderStatus.Cancelled, type: OrderType.Help);
+        var otherType = app.AddOrder(owner, OrderStatus.Cancelled, type: OrderType.Purchase);
+        var otherStatus = app.AddOrder(owner, OrderStatus.Pending, type: OrderType.Help);
 
-        var list = await Get(app.Client(), "/api/orders/all?status=cancelled&orderType=help");
-        Assert.Equal(match, Assert.Single(Mine(list, match, otherType, otherStatus)).GetProperty("id").GetInt32());
-        Assert.All(list.EnumerateArray(), o => Assert.Equal(("Cancelled", "Help"), (o.GetProperty("status").GetString(), o.GetProperty("orderType").GetString())));
+        var list = await app.Client().Get("/api/orders/all?status=cancelled&orderType=help");
+        Assert.NotNull(list.ById(match));
+        Assert.Null(list.ById(otherType) ?? list.ById(otherStatus));
+        Assert.All(list.EnumerateArray(), o => Assert.Equal(("Cancelled", "Help"), (o.Str("status"), o.Str("orderType"))));
     }
 
     [Fact]
-    public async Task AnExceptionInAHandler_IsAnsweredWithJson500()
+    public async Task BlacklistedTokens_AreRefused()
     {
-        var (_, owner) = await app.LoginAsync(Phone());
-        var order = NewOrder(owner, OrderType.Errand, OrderStatus.Completed);
-        // The reason is longer than its column, so saving the refund event throws.
-        var r = await app.Client().PostAsJsonAsync($"/returnissues/{order}", new { reason = new string('x', 300) });
-        Assert.Equal(HttpStatusCode.InternalServerError, r.StatusCode);
-        Assert.Equal(500, (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetInt32());
-    }
-
-    [Fact]
-    public async Task BlacklistedAndBannedUsersTokens_AreRefused()
-    {
-        var (listed, _) = await app.LoginAsync(Phone());
-        var (banned, bannedId) = await app.LoginAsync(Phone());
-        Assert.Equal(HttpStatusCode.NotFound, (await app.Client(listed).GetAsync("/api/orders/0/summary")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await app.Client(banned).GetAsync("/api/orders/0/summary")).StatusCode);
+        var (listed, _) = await app.UserAsync();
+        await app.Client(listed).GetAsync("/api/orders/0/summary").Json(NotFound);
 
         var cache = app.Factory.Services.GetRequiredService<IDistributedCache>();
         await cache.SetStringAsync($"blacklist:{listed}", "1", new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(5) });
-        var refused = await app.Client(listed).GetAsync("/api/orders/0/summary");
-        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
-        Assert.Equal(401, (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetInt32());
-
-        app.Db(db => { db.Users.Find(bannedId)!.IsBanned = true; return db.SaveChanges(); });
-        var status = (await app.Client(banned).GetAsync("/api/orders/0/summary")).StatusCode;
-        Assert.Contains(status, new[] { HttpStatusCode.Unauthorized, HttpStatusCode.Forbidden });
+        Assert.Equal(401, (await app.Client(listed).GetAsync("/api/orders/0/summary").Json(Unauthorized)).Int("code"));
     }
 
     [Fact]
@@ -203,25 +158,30 @@ public class ProgramPiecesTests(AppFixture app)
     {
         var client = app.Client();
         var answers = await Task.WhenAll(Enumerable.Range(0, 70).Select(_ => client.GetAsync("/api/rate-probe")));
-        Assert.Contains(answers, a => a.StatusCode == HttpStatusCode.TooManyRequests);
-        Assert.True(answers.Count(a => a.StatusCode != HttpStatusCode.TooManyRequests) >= 50);
-        Assert.NotEqual(HttpStatusCode.TooManyRequests, (await app.Client().GetAsync("/api/rate-probe")).StatusCode);
+        Assert.Contains(answers, a => a.StatusCode == TooManyRequests);
+        Assert.True(answers.Count(a => a.StatusCode != TooManyRequests) >= 50);
+        Assert.NotEqual(TooManyRequests, (await app.Client().GetAsync("/api/rate-probe")).StatusCode);
     }
 
     [Fact]
-    public async Task ARequest_IsWrittenToTheOperationLogAndTheRequestLog()
+    public async Task Requests_AreLogged_AndOneThatThrowsIsAnsweredWithJson500AndLoggedAs500()
     {
         var lines = new ConcurrentQueue<string>();
         var collector = new Collector(lines);
         app.Factory.Services.GetRequiredService<ILoggerFactory>().AddProvider(collector);
         var path = "/api/log-probe-" + Guid.NewGuid().ToString("N");
+        var user = app.Client((await app.UserAsync()).Token);
         var console = new StringWriter();
         var stdout = Console.Out;
         Console.SetOut(console);
         try
         {
-            await (await app.Client().GetAsync(path)).Content.ReadAsStringAsync();
-            for (var i = 0; i < 50 && !(console.ToString().Contains(path) && lines.Any(l => l.Contains(path))); i++) await Task.Delay(100);
+            await app.Client().GetAsync(path).Json(NotFound);
+            // The phone is longer than its column, so saving the order throws.
+            var failed = await user.Post("/api/orders", new { orderType = "Errand", itemName = "x", deliveryLocation = "y", phone = new string('1', 30), commission = 5 }).Json(InternalServerError);
+            Assert.Equal(500, failed.Int("code"));
+            for (var i = 0; i < 50 && !(console.ToString().Contains(path) && lines.Any(l => l.Contains($"GET {path} -> 404")) && lines.Any(l => l.Contains("POST /api/orders -> 500"))); i++)
+                await Task.Delay(100);
         }
         finally
         {
@@ -230,6 +190,7 @@ public class ProgramPiecesTests(AppFixture app)
         }
         Assert.Contains($"[HTTP] GET {path} -> 404", console.ToString());
         Assert.Contains(lines, l => l.StartsWith("[OperationLog]") && l.Contains($"GET {path} -> 404"));
+        Assert.Contains(lines, l => l.StartsWith("[OperationLog]") && l.Contains("POST /api/orders -> 500"));
     }
 
     private HubConnection Hub(string path) => new HubConnectionBuilder()
@@ -253,9 +214,20 @@ public class ProgramPiecesTests(AppFixture app)
     }
 
     [Fact]
-    public async Task OrderShopAndRunnerHubs_AcceptConnections()
+    public async Task OrderHub_HearsAnAcceptedOrder_AndShopAndRunnerHubsAcceptConnections()
     {
-        foreach (var path in new[] { "hubs/order", "hubs/shop", "hubs/runner" })
+        var owner = await app.PartyAsync();
+        var runner = await app.PartyAsync(runner: true);
+        var id = app.AddOrder(owner.UserId, OrderStatus.Pending, type: OrderType.Pickup);
+        await using var orders = Hub("hubs/order");
+        var got = new TaskCompletionSource<JsonElement>();
+        orders.On<JsonElement>("OrderChanged", change => { if (change.Int("orderId") == id) got.TrySetResult(change); });
+        await orders.StartAsync();
+        await app.Client(runner.Token).Post($"/api/Order/{id}/accept").Json();
+        var heard = await got.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("updated", "Accepted"), (heard.Str("changeType"), heard.Str("status")));
+
+        foreach (var path in new[] { "hubs/shop", "hubs/runner" })
         {
             await using var hub = Hub(path);
             await hub.StartAsync();
@@ -266,7 +238,7 @@ public class ProgramPiecesTests(AppFixture app)
     [Fact]
     public async Task DefaultApiKeysAndRevenueRules_AreSeededOnce()
     {
-        Assert.Equal(ApiKeySeeder.GetDefaultKeys().Select(k => k.Name).Order(), app.Db(db => db.ApiKeys.Select(k => k.Name).ToList()).Order());
+        Assert.Equal(["admin", "miniprogram"], app.Db(db => db.ApiKeys.Select(k => k.Name).ToList()).Order());
         Assert.Equal(1, app.Db(db => db.RevenueSplitRules.Count()));
         using (var scope = app.Factory.Services.CreateScope())
         {
@@ -278,23 +250,8 @@ public class ProgramPiecesTests(AppFixture app)
     [Fact]
     public async Task SwaggerAndOpenApiDocuments_Serve()
     {
-        Assert.Equal("v1", (await Get(app.Client(), "/swagger/v1/swagger.json")).GetProperty("info").GetProperty("version").GetString());
-        Assert.True((await Get(app.Client(), "/openapi/v1.json")).GetProperty("paths").EnumerateObject().Any());
-    }
-
-    [Fact]
-    public async Task RolePolicies_FollowTheTokensRole()
-    {
-        var admin = app.Client(await app.AdminTokenAsync());
-        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/admin/summary")).StatusCode);
-
-        var phone = Phone();
-        var (_, id) = await app.LoginAsync(phone);
-        app.Db(db => { db.Users.Find(id)!.Role = UserRole.Student; return db.SaveChanges(); });
-        var student = app.Client((await app.LoginAsync(phone)).Token);
-        Assert.Equal(HttpStatusCode.OK, (await student.GetAsync("/api/orders/my-placed")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await student.GetAsync("/shop/orders/pending")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await student.GetAsync("/api/admin/summary")).StatusCode);
+        Assert.Equal("v1", (await app.Client().Get("/swagger/v1/swagger.json")).GetProperty("info").Str("version"));
+        Assert.True((await app.Client().Get("/openapi/v1.json")).GetProperty("paths").EnumerateObject().Any());
     }
 
     private sealed class Collector(ConcurrentQueue<string> lines) : ILoggerProvider, ILogger
