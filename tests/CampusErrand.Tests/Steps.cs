@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using CampusErrand.Models;
+using CampusErrand.Services;
 
 namespace CampusErrand.Tests;
 
@@ -11,8 +12,6 @@ internal static class Steps
     public static string Phone() => "17" + Random.Shared.NextInt64(100_000_000, 999_999_999);
 
     public static int Buyer() => Random.Shared.Next(100_000_000, int.MaxValue);
-
-    public static string NewOrderNo() => Guid.NewGuid().ToString("N")[..20];
 
     public static Task<(string Token, int UserId)> UserAsync(this AppFixture app) => app.LoginAsync(Phone());
 
@@ -73,7 +72,7 @@ internal static class Steps
         {
             var order = new Order
             {
-                OrderNo = NewOrderNo(), OwnerId = owner, RunnerId = runner, ShopId = shop, Status = status, OrderType = type ?? (shop == null ? OrderType.Errand : OrderType.Purchase),
+                OrderNo = OrderService.GenerateOrderNo(), OwnerId = owner, RunnerId = runner, ShopId = shop, Status = status, OrderType = type ?? (shop == null ? OrderType.Errand : OrderType.Purchase),
                 Payer = OrderPayer.Runner, ItemName = "货", DeliveryLocation = "宿舍", Commission = 5, GoodsAmount = goods, TotalAmount = goods, DeliveryOrder = delivery,
                 AcceptedAt = runner == null ? null : DateTime.UtcNow
             };
@@ -86,7 +85,7 @@ internal static class Steps
     /// <summary>A delivery errand to hang under a shop order.</summary>
     public static Order Delivery(int owner, int? runner) => new()
     {
-        OrderNo = NewOrderNo(), OwnerId = owner, RunnerId = runner, OrderType = OrderType.Errand, Status = OrderStatus.Pending, ItemName = "配送", DeliveryLocation = "宿舍", Commission = 4, TotalAmount = 4
+        OrderNo = OrderService.GenerateOrderNo(), OwnerId = owner, RunnerId = runner, OrderType = OrderType.Errand, Status = OrderStatus.Pending, ItemName = "配送", DeliveryLocation = "宿舍", Commission = 4, TotalAmount = 4
     };
 
     public static int AddShop(this AppFixture app) => app.Db(db =>
