@@ -2,6 +2,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Text;
 using CampusErrand.Data;
+using CampusErrand.Helpers;
 using CampusErrand.Models;
 using CampusErrand.Models.Dtos;
 using Microsoft.EntityFrameworkCore;
@@ -1527,6 +1528,9 @@ using Services = CampusErrand.Services;
                 if (userId != order.OwnerId && userId != order.RunnerId)
                     return Results.BadRequest(new { code = 400, message = "仅订单相关方可响应改价" });
 
+                if (order.Status != OrderStatus.InProgress && order.Status != OrderStatus.WaitConfirm)
+                    return Results.BadRequest(new { code = 400, message = "当前订单状态不支持改价" });
+
                 if (!Enum.TryParse<PriceChangeStatus>(request.Action, true, out var action) ||
                     (action != PriceChangeStatus.Accepted && action != PriceChangeStatus.Rejected))
                     return Results.BadRequest(new { code = 400, message = "操作不合法，仅支持 Accepted 或 Rejected" });
@@ -1899,8 +1903,9 @@ using Services = CampusErrand.Services;
             {
                 var userIdClaim = httpContext.User.FindFirst(ClaimTypes.NameIdentifier);
                 if (userIdClaim == null) return Results.Unauthorized();
+                var userId = int.Parse(userIdClaim.Value);
 
-                var message = await db.SystemMessages.FindAsync(id);
+                var message = (await GetVisibleSystemMessagesForUser(db, userId, await db.Users.FindAsync(userId))).FirstOrDefault(m => m.Id == id);
                 if (message == null)
                     return Results.NotFound(new { code = 404, message = "消息不存在" });
 
@@ -2105,6 +2110,7 @@ using Services = CampusErrand.Services;
                 }
 
                 await db.SaveChangesAsync();
+                if (newStatus == OrderStatus.Completed) await WalletFeeHelper.ReleaseRunnerSettlementAsync(db, id);
 
                 return Results.Ok(new
                 {
@@ -2283,9 +2289,9 @@ using Services = CampusErrand.Services;
             {
                 // 校验账号密码（从配置文件读取）
                 var adminUsername = configuration["Admin:Username"] ?? "admin";
-                var adminPassword = configuration["Admin:Password"] ?? "admin123";
+                var adminPassword = configuration["Admin:Password"];
 
-                if (request.Username != adminUsername || request.Password != adminPassword)
+                if (adminPassword == null || request.Username != adminUsername || request.Password != adminPassword)
                 {
                     return Results.BadRequest(new { code = 400, message = "账号或密码错误" });
                 }

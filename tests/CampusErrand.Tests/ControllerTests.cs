@@ -75,7 +75,10 @@ public class ControllerTests(AppFixture app)
         var title = "公告" + Guid.NewGuid().ToString("N")[..8];
 
         await admin.Post("/api/app/admin/announcements", new { title = " " }).Json(BadRequest);
+        await user.Post("/api/app/admin/announcements", new { title }).Json(Forbidden);
         var id = (await admin.Post("/api/app/admin/announcements", new { title, content = "旧" }).Json()).Id();
+        await user.Put($"/api/app/admin/announcements/{id}", new { status = 1 }).Json(Forbidden);
+        await user.Post($"/api/app/admin/announcements/{id}/publish").Json(Forbidden);
         await admin.Put($"/api/app/admin/announcements/{id}", new { content = "新", isPinned = true }).Json();
         var detail = await Get($"announcements/{id}");
         Assert.Equal("新 True 0", $"{detail.Str("content")} {detail.Bool("isPinned")} {detail.Int("status")}");
@@ -99,6 +102,7 @@ public class ControllerTests(AppFixture app)
         Assert.Equal(runnerId, (await admin.Post("/api/app/admin/recommendations", new { ids = new[] { runnerId } }).Json()).GetProperty("ids")[0].GetInt32());
         await user.Post("/api/app/admin/recommendations", new { ids = new[] { runnerId } }).Json(Forbidden);
         Assert.True((await Get("finance/summary")).GetProperty("revenue").TryGetProperty("thisMonth", out _));
+        await user.GetAsync("/api/app/admin/finance/summary").Json(Forbidden);
     }
 
     [Fact]
@@ -115,6 +119,8 @@ public class ControllerTests(AppFixture app)
         var complaintId = (await owner.Post("/api/Complaint/submit", new { orderId = id, complaintType = "late", evidence = "图" }).Json()).Int("complaintId");
         Assert.Equal("late", (await owner.Get($"/api/Complaint/order/{id}")).ById(complaintId)!.Value.Str("complaintType"));
         Assert.NotNull((await owner.Get($"/api/Complaint/user/{ownerId}?status=pending")).ById(complaintId));
+        await stranger.GetAsync($"/api/Complaint/order/{id}").Json(Forbidden);
+        await stranger.GetAsync($"/api/Complaint/user/{ownerId}").Json(Forbidden);
 
         var issue = await app.Client(runnerToken).Post("/api/Complaint/report-issue", new { orderId = id, issueType = "lost", reason = "丢件", expectedAmount = 3 }).Json();
         Assert.Equal((3m, "pending"), (issue.Dec("expectedAmount"), issue.Str("status")));
@@ -137,6 +143,7 @@ public class ControllerTests(AppFixture app)
         var (token, userId) = await app.PartyAsync(verified: false);
         var client = app.Client(token);
         var bytes = Guid.NewGuid().ToByteArray();
+        await app.Client().PostAsync("/api/File/upload", new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", "photo.png" } }).Json(Unauthorized);
         await client.PostAsync("/api/File/upload", new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", "a.txt" } }).Json(BadRequest);
         var url = (await client.PostAsync("/api/File/upload", new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", "photo.png" } }).Json()).Str("url")!;
         try

@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 using CampusErrand.Models;
 using static System.Net.HttpStatusCode;
 
@@ -24,6 +26,8 @@ public class MiniProgramApiTests(AppFixture app)
     public async Task Admin_login_and_auth_checks()
     {
         await app.Client().Post("/api/admin/auth/login", new { username = "admin", password = "wrong" }).Json(BadRequest);
+        using var unset = app.Factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) => c.AddInMemoryCollection([new("Admin:Password", null)])));
+        await unset.CreateClient().Post("/api/admin/auth/login", new { username = "admin", password = "admin123" }).Json(BadRequest);
         var user = await app.UserAsync();
         await app.Client().GetAsync("/api/protected").Json(Unauthorized);
         await app.Client(user.Token).GetAsync("/api/admin/protected").Json(Forbidden);
@@ -179,6 +183,13 @@ public class MiniProgramApiTests(AppFixture app)
         var second = (await o.Post($"/api/orders/{id}/price-change", new { changeType = "Commission", newPrice = 8 }).Json(Created)).Id();
         Assert.Equal("Rejected", (await r.Put($"/api/orders/{id}/price-change/{second}", new { action = "Rejected" }).Json()).Str("status"));
         Assert.Equal(25m, (await o.Get($"/api/orders/{id}")).Dec("totalAmount"));
+
+        // A change still pending when the order is confirmed can no longer be accepted.
+        var late = (await o.Post($"/api/orders/{id}/price-change", new { changeType = "Commission", newPrice = 9 }).Json(Created)).Id();
+        await r.Post($"/api/orders/{id}/complete").Json();
+        await o.Post($"/api/orders/{id}/confirm").Json();
+        await r.Put($"/api/orders/{id}/price-change/{late}", new { action = "Accepted" }).Json(BadRequest);
+        Assert.Equal(25m, (await o.Get($"/api/orders/{id}")).Dec("totalAmount"));
     }
 
     [Fact]
@@ -282,6 +293,7 @@ public class MiniProgramApiTests(AppFixture app)
         var seenByB = await app.Client(b.Token).Get("/api/messages/system");
         Assert.NotNull(seenByB.ById(all));
         Assert.Null(seenByB.ById(only));
+        await app.Client(b.Token).GetAsync($"/api/messages/system/{only}").Json(NotFound);
 
         var order = await app.OrderAsync(a.Token);
         await app.Client((await app.RunnerAsync()).Token).Post($"/api/orders/{order}/accept").Json();
@@ -326,6 +338,7 @@ public class MiniProgramApiTests(AppFixture app)
         await admin.Post($"/api/admin/orders/{id}/appeal/resolve", new { result = "r", newStatus = "Pending" }).Json(BadRequest);
         await admin.Post($"/api/admin/orders/{id}/appeal/resolve", new { result = " ", newStatus = "Completed" }).Json(BadRequest);
         Assert.Equal("Completed", (await admin.Post($"/api/admin/orders/{id}/appeal/resolve", new { result = "判给跑腿", newStatus = "Completed" }).Json()).Str("status"));
+        Assert.Equal(runner.UserId, app.Db(db => db.Earnings.Single(e => e.OrderId == id).UserId));
 
         Assert.Equal("判给跑腿", (await app.Client(runner.Token).Get($"/api/orders/{id}/appeals"))[0].Str("result"));
         Assert.Equal(1, (await admin.Get($"/api/orders/{id}/appeals")).GetArrayLength());

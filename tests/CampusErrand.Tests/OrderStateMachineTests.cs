@@ -39,6 +39,8 @@ public class OrderStateMachineTests(AppFixture app)
         var runner = await app.PartyAsync(runner: true);
         var id = app.AddOrder(owner.UserId, OrderStatus.Delivered, runner.UserId, set: o => o.Commission = 10);
 
+        var stranger = app.Client((await app.PartyAsync()).Token);
+        Assert.Equal("FORBIDDEN_ACTOR", (await stranger.Post($"/api/Order/{id}/complete").Json(BadRequest)).Str("code"));
         await app.Client(runner.Token).Post($"/api/Order/{id}/complete", new { completionRemark = "放门口" }).Json();
         // The order is delivered again (as a replayed step would find it) and the owner confirms: no second settlement.
         app.Db(db => { db.Orders.Find(id)!.Status = OrderStatus.Delivered; return db.SaveChanges(); });

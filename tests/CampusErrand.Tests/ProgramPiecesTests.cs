@@ -124,7 +124,8 @@ public class ProgramPiecesTests(AppFixture app)
                 new RunnerCertification { UserId = pending, RealName = "乙" });
             return db.SaveChanges();
         });
-        var runners = await app.Client().Get("/api/runners/certified");
+        await app.Client().GetAsync("/api/runners/certified").Json(Unauthorized);
+        var runners = await (await app.AdminAsync()).Get("/api/runners/certified");
         Assert.Equal((true, false), (runners.ById(approved) != null, runners.ById(pending) != null));
     }
 
@@ -136,7 +137,8 @@ public class ProgramPiecesTests(AppFixture app)
         var otherType = app.AddOrder(owner, OrderStatus.Cancelled, type: OrderType.Purchase);
         var otherStatus = app.AddOrder(owner, OrderStatus.Pending, type: OrderType.Help);
 
-        var list = await app.Client().Get("/api/orders/all?status=cancelled&orderType=help");
+        await app.Client().GetAsync("/api/orders/all").Json(Unauthorized);
+        var list = await (await app.AdminAsync()).Get("/api/orders/all?status=cancelled&orderType=help");
         Assert.NotNull(list.ById(match));
         Assert.Null(list.ById(otherType) ?? list.ById(otherStatus));
         Assert.All(list.EnumerateArray(), o => Assert.Equal(("Cancelled", "Help"), (o.Str("status"), o.Str("orderType"))));

@@ -52,11 +52,14 @@ public class ShopOrderApiTests(AppFixture app)
     public async Task SwitchRole_AllowsStudentRunnerShop_AndTheNextTokenCarriesIt()
     {
         var phone = Steps.Phone();
-        var (_, id) = await app.LoginAsync(phone);
-        await app.Client().PostAsync($"/users/{id}/switch-role?role=Admin", null).Json(BadRequest);
-        await app.Client().PostAsync("/users/0/switch-role?role=Runner", null).Json(NotFound);
+        var (own, id) = await app.LoginAsync(phone);
+        var admin = await app.AdminAsync();
+        await app.Client().PostAsync($"/users/{id}/switch-role?role=Runner", null).Json(Unauthorized);
+        await app.Client(own).PostAsync($"/users/{id}/switch-role?role=Runner", null).Json(Forbidden);
+        await admin.PostAsync($"/users/{id}/switch-role?role=Admin", null).Json(BadRequest);
+        await admin.PostAsync("/users/0/switch-role?role=Runner", null).Json(NotFound);
 
-        var switched = await app.Client().PostAsync($"/users/{id}/switch-role?role=runner", null).Json();
+        var switched = await admin.PostAsync($"/users/{id}/switch-role?role=runner", null).Json();
         Assert.Equal("Runner", switched.Str("role"));
         Assert.Equal(UserRole.Runner, app.Db(db => db.Users.Find(id)!.Role));
         var (token, _) = await app.LoginAsync(phone);
@@ -170,7 +173,8 @@ public class ShopOrderApiTests(AppFixture app)
     public async Task ShopRewards_SummaryClaimAndSettlementSummary()
     {
         var shop = app.AddShop();
-        var c = app.Client();
+        var c = app.Client((await app.UserWithRoleAsync("Shop")).Token);
+        await app.Client().PostAsync($"/api/delivery/shops/{shop}/rewards/claim", null).Json(Unauthorized);
         await c.PostAsync($"/api/delivery/shops/{shop}/rewards/claim", null).Json(BadRequest);
         app.Credit(RewardAccountType.Shop, shop, 12.5m);
 
@@ -189,12 +193,14 @@ public class ShopOrderApiTests(AppFixture app)
     [Fact]
     public async Task RunnerRewardClaim_WithdrawsTheBalanceOnce()
     {
-        var runner = Steps.Buyer();
+        var (token, runner) = await app.UserWithRoleAsync("Runner");
+        var c = app.Client(token);
         app.Credit(RewardAccountType.Runner, runner, 4m);
         app.Credit(RewardAccountType.Runner, runner, 2.5m);
-        var claim = await app.Client().PostAsync($"/api/delivery/runners/rewards/claim?runnerId={runner}", null).Json();
+        await app.Client((await app.UserWithRoleAsync("Runner")).Token).PostAsync($"/api/delivery/runners/rewards/claim?runnerId={runner}", null).Json(Forbidden);
+        var claim = await c.PostAsync($"/api/delivery/runners/rewards/claim?runnerId={runner}", null).Json();
         Assert.Equal((6.5m, runner), (claim.GetProperty("withdrawnAmount").GetDecimal(), claim.GetProperty("accountId").GetInt32()));
-        await app.Client().PostAsync($"/api/delivery/runners/rewards/claim?runnerId={runner}", null).Json(BadRequest);
+        await c.PostAsync($"/api/delivery/runners/rewards/claim?runnerId={runner}", null).Json(BadRequest);
     }
 
     [Fact]

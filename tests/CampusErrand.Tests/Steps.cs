@@ -44,7 +44,7 @@ internal static class Steps
     {
         var phone = Phone();
         var (_, id) = await app.LoginAsync(phone);
-        await app.Client().PostAsync($"/users/{id}/switch-role?role={role}", null).Json();
+        await (await app.AdminAsync()).PostAsync($"/users/{id}/switch-role?role={role}", null).Json();
         return ((await app.LoginAsync(phone)).Token, id);
     }
 

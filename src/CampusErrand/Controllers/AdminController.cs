@@ -373,6 +373,7 @@ public partial class AdminController(AppDbContext db) : ControllerBase
         cert.Status = RunnerCertificationStatus.Rejected;
         cert.RejectReason = request.Reason;
         cert.VerifiedBy = adminId;
+        cert.ReviewedAt = DateTime.UtcNow;
 
         var user = await db.Users.FirstOrDefaultAsync(x => x.Id == userId);
         if (user != null)

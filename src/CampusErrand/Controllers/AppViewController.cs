@@ -198,6 +198,7 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
     }
 
     [HttpPost("admin/announcements")]
+    [Authorize(Policy = PermissionCodes.AdminAny)]
     public async Task<IActionResult> CreateAnnouncement([FromBody] AnnouncementRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.Title))
@@ -223,6 +224,7 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
     }
 
     [HttpPut("admin/announcements/{annId}")]
+    [Authorize(Policy = PermissionCodes.AdminAny)]
     public async Task<IActionResult> UpdateAnnouncement(int annId, [FromBody] AnnouncementRequest request)
     {
         var item = await db.AppAnnouncements.FirstOrDefaultAsync(a => a.Id == annId);
@@ -259,6 +261,7 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
     }
 
     [HttpPost("admin/announcements/{annId}/publish")]
+    [Authorize(Policy = PermissionCodes.AdminAny)]
     public async Task<IActionResult> PublishAnnouncement(int annId)
     {
         var item = await db.AppAnnouncements.FirstOrDefaultAsync(a => a.Id == annId);
@@ -386,6 +389,7 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
     }
 
     [HttpGet("admin/finance/summary")]
+    [Authorize(Policy = PermissionCodes.AdminAny)]
     public async Task<IActionResult> GetFinanceView()
     {
         var today = DateTime.Today;

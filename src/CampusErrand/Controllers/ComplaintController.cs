@@ -35,6 +35,7 @@ public partial class ComplaintController(AppDbContext db) : ControllerBase
             OrderId = request.OrderId,
             FromUserId = userId,
             ToUserId = order.OwnerId == userId ? order.RunnerId : order.OwnerId,
+            ComplaintNo = complaintNo,
             ComplaintType = request.ComplaintType,
             Evidence = request.Evidence,
             Status = ComplaintStatus.Pending,
@@ -51,6 +52,11 @@ public partial class ComplaintController(AppDbContext db) : ControllerBase
     [HttpGet("order/{orderId}")]
     public async Task<IActionResult> GetComplaintsByOrder(int orderId, [FromQuery] int? userId = null)
     {
+        var (currentUserId, error) = await GetCurrentUserIdAsync();
+        if (error != null) return error;
+        if (!await db.Orders.AnyAsync(x => x.Id == orderId && (x.OwnerId == currentUserId || x.RunnerId == currentUserId)))
+            return StatusCode(403, new { message = "只能查看自己参与的订单的投诉" });
+
         var complaints = await db.Complaints
             .AsNoTracking()
             .Where(x => x.OrderId == orderId)
@@ -77,6 +83,10 @@ public partial class ComplaintController(AppDbContext db) : ControllerBase
     [HttpGet("user/{userId}")]
     public async Task<IActionResult> GetComplaintsByUser(int userId, [FromQuery] string? status = null)
     {
+        var (currentUserId, error) = await GetCurrentUserIdAsync();
+        if (error != null) return error;
+        if (currentUserId != userId) return StatusCode(403, new { message = "只能查看自己的投诉" });
+
         var query = db.Complaints.AsNoTracking().Where(x => x.FromUserId == userId);
         
         if (!string.IsNullOrEmpty(status))

@@ -24,7 +24,6 @@ public class FileController : ControllerBase
     }
 
     // Upload image
-    [AllowAnonymous]
     [HttpPost("upload")]
     [RequestFormLimits(MultipartBodyLengthLimit = 10485760)]
     public async Task<IActionResult> UploadImage(IFormFile file)

@@ -466,7 +466,7 @@ public partial class OrderController(AppDbContext db, ILogger<OrderController> l
 
         // 验证状态流转
 
-        var transition = StateMachine.TryTransition(order, OrderAction.Complete, userId, true);
+        var transition = StateMachine.TryTransition(order, OrderAction.Complete, userId, order.OwnerId == userId || order.RunnerId == userId);
 
         if (!transition.Success) 
 
@@ -512,7 +512,7 @@ public partial class OrderController(AppDbContext db, ILogger<OrderController> l
 
         // 发送通知
 
-        await OrderNotificationService.Instance.NotifyOrderCompleted(id, userId, order.OrderNo);
+        await OrderNotificationService.Instance.NotifyOrderCompleted(id, order.RunnerId ?? userId, order.OrderNo);
 
 
 

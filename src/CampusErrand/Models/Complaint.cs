@@ -8,6 +8,9 @@ public class Complaint
     [Key]
     public int Id { get; set; }
 
+    [MaxLength(32)]
+    public string? ComplaintNo { get; set; }
+
     public int OrderId { get; set; }
 
     public int FromUserId { get; set; }

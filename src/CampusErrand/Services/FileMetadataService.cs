@@ -65,7 +65,7 @@ public class FileMetadataService(AppDbContext db, IConfiguration configuration) 
         });
         await db.SaveChangesAsync(ct);
 
-        var apiKey = configuration["Jwt:Secret"] ?? "campus-errand-signer-fallback";
+        var apiKey = configuration["Jwt:Secret"] ?? throw new InvalidOperationException("Jwt:Secret is not configured");
         var sig = Sign(metadata.FilePath, expiresAtUtc, apiKey);
 
         // URL format matches existing UrlSigner: {path}?sign={expires}-{sig}
@@ -84,7 +84,7 @@ public class FileUrlSigner(IConfiguration configuration) : IFileUrlSigner
 {
     public string Sign(string filePath, DateTime expiresAtUtc)
     {
-        var apiKey = configuration["Jwt:Secret"] ?? "campus-errand-signer-fallback";
+        var apiKey = configuration["Jwt:Secret"] ?? throw new InvalidOperationException("Jwt:Secret is not configured");
         return FileMetadataService.Sign(filePath, expiresAtUtc, apiKey);
     }
 }

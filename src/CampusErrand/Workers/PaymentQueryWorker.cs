@@ -79,6 +79,7 @@ public class PaymentQueryWorker(
             catch (Exception ex)
             {
                 logger.LogError(ex, "订单 {OrderNo} 查询异常", order.OrderNo);
+                order.NextPayQueryAt = GetNextDelay(order.PayQueryCount);
             }
 
             order.PayQueryCount++;
