@@ -1905,8 +1905,8 @@ using Services = CampusErrand.Services;
                 if (userIdClaim == null) return Results.Unauthorized();
                 var userId = int.Parse(userIdClaim.Value);
 
-                var message = (await GetVisibleSystemMessagesForUser(db, userId, await db.Users.FindAsync(userId))).FirstOrDefault(m => m.Id == id);
-                if (message == null)
+                var message = await db.SystemMessages.FindAsync(id);
+                if (message == null || !IsSystemMessageVisibleTo(message, userId, await db.Users.FindAsync(userId)))
                     return Results.NotFound(new { code = 404, message = "消息不存在" });
 
                 return Results.Ok(new SystemMessageDetailResponse

@@ -82,11 +82,13 @@ public partial class Program
             .OrderByDescending(m => m.CreatedAt)
             .ToListAsync();
 
-        return messages.Where(m => m.TargetType switch
-        {
-            MessageTargetType.All => true,
-            MessageTargetType.Runners => user?.Role == UserRole.Runner,
-            _ => m.TargetUserIds != null && (JsonSerializer.Deserialize<List<int>>(m.TargetUserIds)?.Contains(userId) ?? false)
-        }).ToList();
+        return messages.Where(m => IsSystemMessageVisibleTo(m, userId, user)).ToList();
     }
+
+    private static bool IsSystemMessageVisibleTo(SystemMessage m, int userId, User? user) => m.TargetType switch
+    {
+        MessageTargetType.All => true,
+        MessageTargetType.Runners => user?.Role == UserRole.Runner,
+        _ => m.TargetUserIds != null && (JsonSerializer.Deserialize<List<int>>(m.TargetUserIds)?.Contains(userId) ?? false)
+    };
 }
