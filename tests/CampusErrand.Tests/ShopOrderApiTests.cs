@@ -100,19 +100,23 @@ public class ShopOrderApiTests(AppFixture app)
     [Fact]
     public async Task MyPlacedOrders_ForStudents_AndMyAcceptedOrders_ForRunners()
     {
-        var (userToken, owner) = await app.UserAsync();
+        var (userToken, other) = await app.UserAsync();
+        var student = await app.UserWithRoleAsync("Student");
         var runner = await app.UserWithRoleAsync("Runner");
-        var pending = app.AddOrder(owner, OrderStatus.Pending);
-        var taken = app.AddOrder(owner, OrderStatus.Accepted, runner: runner.UserId);
+        var pending = app.AddOrder(student.UserId, OrderStatus.Pending);
+        app.AddOrder(other, OrderStatus.Pending);
+        var taken = app.AddOrder(student.UserId, OrderStatus.Accepted, runner: runner.UserId);
+        app.AddOrder(other, OrderStatus.Accepted, runner: (await app.UserAsync()).UserId);
         await app.Client(userToken).GetAsync("/api/orders/my-placed").Json(Forbidden);
 
-        var placed = await app.Client((await app.UserWithRoleAsync("Student")).Token).GetAsync("/api/orders/my-placed").Json();
-        var mine = placed.EnumerateArray().Single(o => o.GetProperty("id").GetInt32() == pending);
+        var placed = await app.Client(student.Token).GetAsync("/api/orders/my-placed").Json();
+        var mine = placed.EnumerateArray().Single();
         Assert.EndsWith($"/api/orders/{pending}", mine.Str("url"));
-        Assert.DoesNotContain(taken, placed.Ids());
 
-        var accepted = await app.Client(runner.Token).GetAsync($"/api/orders/my-accepted-by-runner?runnerId={runner.UserId}").Json();
-        Assert.Equal(new[] { taken }, accepted.Ids());
+        var c = app.Client(runner.Token);
+        Assert.Equal(new[] { taken }, (await c.GetAsync($"/api/orders/my-accepted-by-runner?runnerId={runner.UserId}").Json()).Ids());
+        Assert.Equal(new[] { taken }, (await c.GetAsync("/api/orders/my-accepted-by-runner").Json()).Ids());
+        await c.GetAsync($"/api/orders/my-accepted-by-runner?runnerId={other}").Json(Forbidden);
     }
 
     [Fact]
@@ -208,7 +212,9 @@ public class ShopOrderApiTests(AppFixture app)
     {
         var owner = (await app.UserAsync()).UserId;
         var order = app.AddOrder(owner, OrderStatus.Pending, shop: app.AddShop());
-        var c = app.Client();
+        await app.Client().PostAsync($"/api/auth/accept-order/{order}", null).Json(Unauthorized);
+        await app.Client((await app.UserWithRoleAsync("Student")).Token).PostAsync($"/api/auth/accept-order/{order}", null).Json(Forbidden);
+        var c = app.Client((await app.UserWithRoleAsync("Shop")).Token);
         await c.PostAsync("/api/auth/accept-order/0", null).Json(NotFound);
         await c.PostAsync($"/api/auth/accept-order/{app.AddOrder(owner, OrderStatus.Pending)}", null).Json(BadRequest);
 
@@ -288,13 +294,16 @@ public class ShopOrderApiTests(AppFixture app)
     [Fact]
     public async Task ConfirmPickedGoods_AndCancel_EachOnlyFromTheirStates()
     {
-        var owner = (await app.UserAsync()).UserId;
+        var (ownerToken, owner) = await app.UserAsync();
         var runner = (await app.UserAsync()).UserId;
         var shop = app.AddShop();
-        var c = app.Client();
+        var c = app.Client((await app.UserWithRoleAsync("Shop")).Token);
         var pending = app.AddOrder(owner, OrderStatus.Pending, shop: shop, delivery: Steps.Delivery(owner, null));
+        await app.Client().PostAsync($"/api/auth/confirm-picked-goods/{pending}", null).Json(Unauthorized);
+        await app.Client().PostAsync($"/api/auth/cancel-order/{pending}", null).Json(Unauthorized);
+        await app.Client((await app.UserAsync()).Token).PostAsync($"/api/auth/cancel-order/{pending}", null).Json(Forbidden);
         await c.PostAsync($"/api/auth/confirm-picked-goods/{pending}", null).Json(BadRequest);
-        Assert.Equal("Cancelled", (await c.PostAsync($"/api/auth/cancel-order/{pending}", null).Json()).Str("status"));
+        Assert.Equal("Cancelled", (await app.Client(ownerToken).PostAsync($"/api/auth/cancel-order/{pending}", null).Json()).Str("status"));
         Assert.Equal(OrderStatus.Cancelled, app.Db(db => db.Orders.Where(o => o.Id == pending).Select(o => o.DeliveryOrder!.Status).Single()));
         await c.PostAsync($"/api/auth/cancel-order/{pending}", null).Json(BadRequest);
 
@@ -312,11 +321,13 @@ public class ShopOrderApiTests(AppFixture app)
     [Fact]
     public async Task RewardConfirm_CompletesADeliveringOrder_AndCreditsShopAndRunner()
     {
-        var owner = (await app.UserAsync()).UserId;
+        var (ownerToken, owner) = await app.UserAsync();
         var runner = (await app.UserAsync()).UserId;
         var shop = app.AddShop();
-        var c = app.Client();
+        var c = app.Client(ownerToken);
         var order = app.AddOrder(owner, OrderStatus.Delivering, shop: shop, goods: 20, delivery: Steps.Delivery(owner, runner));
+        await app.Client().PostAsync($"/api/delivery/orders/{order}/rewards/confirm", null).Json(Unauthorized);
+        await app.Client((await app.UserAsync()).Token).PostAsync($"/api/delivery/orders/{order}/rewards/confirm", null).Json(Forbidden);
         await c.PostAsync("/api/delivery/orders/0/rewards/confirm", null).Json(NotFound);
         await c.PostAsync($"/api/delivery/orders/{app.AddOrder(owner, OrderStatus.Delivering, shop: shop)}/rewards/confirm", null).Json(BadRequest);
 

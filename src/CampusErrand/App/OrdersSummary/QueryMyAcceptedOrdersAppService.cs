@@ -8,13 +8,12 @@ using Microsoft.EntityFrameworkCore;
 public static class QueryMyAcceptedOrdersAppService
 {
     /// <summary>
-    /// Orders a runner took (that runner's when runnerId is given), latest accepted first, each with a link to
-    /// its details.
+    /// Orders the runner took, latest accepted first, each with a link to its details.
     /// </summary>
-    public static async Task<List<OrderSummaryResponse>> ExecuteAsync(AppDbContext db, string baseUrl, int? runnerId)
+    public static async Task<List<OrderSummaryResponse>> ExecuteAsync(AppDbContext db, string baseUrl, int runnerId)
     {
         var orders = await db.Orders
-            .Where(o => o.RunnerId != null && (runnerId == null || o.RunnerId == runnerId))
+            .Where(o => o.RunnerId == runnerId)
             .OrderByDescending(o => o.AcceptedAt)
             .ToListAsync();
         return orders.Select(o => o.ToSummary(baseUrl)).ToList();

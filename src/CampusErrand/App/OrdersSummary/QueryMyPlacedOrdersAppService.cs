@@ -9,12 +9,12 @@ using Microsoft.EntityFrameworkCore;
 public static class QueryMyPlacedOrdersAppService
 {
     /// <summary>
-    /// Orders placed and not yet taken (Pending), newest first, each with a link to its details.
+    /// The user's orders placed and not yet taken (Pending), newest first, each with a link to its details.
     /// </summary>
-    public static async Task<List<OrderSummaryResponse>> ExecuteAsync(AppDbContext db, string baseUrl)
+    public static async Task<List<OrderSummaryResponse>> ExecuteAsync(AppDbContext db, string baseUrl, int ownerId)
     {
         var orders = await db.Orders
-            .Where(o => o.Status == OrderStatus.Pending)
+            .Where(o => o.OwnerId == ownerId && o.Status == OrderStatus.Pending)
             .OrderByDescending(o => o.CreatedAt)
             .ToListAsync();
         return orders.Select(o => o.ToSummary(baseUrl)).ToList();
