@@ -14,7 +14,7 @@ using Services = CampusErrand.Services;
         {
             // ==================== 中间件管道 ====================
 
-            // 开发环境使用 Swagger
+            // 开发环境提供 OpenAPI 文档
             if (app.Environment.IsDevelopment())
             {
                 app.MapOpenApi("/openapi/{documentName}.json");
@@ -1455,9 +1455,9 @@ using Services = CampusErrand.Services;
                 if (changeType == PriceChangeType.GoodsAmount && order.OrderType != OrderType.Purchase && order.OrderType != OrderType.Food && order.OrderType != OrderType.Help)
                     return Results.BadRequest(new { code = 400, message = "该订单类型不支持修改商品总额" });
 
-                var pendingChange = await db.PriceChanges
+                var hasPendingChange = await db.PriceChanges
                     .AnyAsync(pc => pc.OrderId == id && pc.Status == PriceChangeStatus.Pending);
-                if (pendingChange)
+                if (hasPendingChange)
                     return Results.BadRequest(new { code = 400, message = "已有待处理的改价申请，请等待对方确认" });
 
                 decimal originalPrice;
@@ -1879,8 +1879,8 @@ using Services = CampusErrand.Services;
                     .ToList();
 
                 // 自动将未读消息标记为已读
-                var unreadIds = messages.Where(m => !readIds.Contains(m.Id)).ToList();
-                foreach (var msg in unreadIds)
+                var unreadMessages = messages.Where(m => !readIds.Contains(m.Id)).ToList();
+                foreach (var msg in unreadMessages)
                 {
                     db.MessageReads.Add(new MessageRead
                     {
@@ -1929,20 +1929,20 @@ using Services = CampusErrand.Services;
                 var userId = int.Parse(userIdClaim.Value);
 
                 // 查询与当前用户相关的订单（非 Pending 状态）
-                var queryOrders = await db.Orders
+                var relatedOrders = await db.Orders
                     .Where(o => (o.OwnerId == userId || o.RunnerId == userId)
                         && o.Status != OrderStatus.Pending)
                     .OrderByDescending(o => o.CreatedAt)
                     .ToListAsync();
 
-                var orderIds = queryOrders.Select(o => o.Id).ToList();
+                var orderIds = relatedOrders.Select(o => o.Id).ToList();
 
                 var readIds = await db.MessageReads
                     .Where(r => r.UserId == userId && r.MessageType == MessageType.OrderNotification)
                     .Select(r => r.MessageId)
                     .ToListAsync();
 
-                var result = queryOrders.Select(o => new OrderNotificationResponse
+                var result = relatedOrders.Select(o => new OrderNotificationResponse
                 {
                     Id = o.Id,  // 订单通知 ID 即为 orderId
                     OrderId = o.Id,
