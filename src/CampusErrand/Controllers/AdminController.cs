@@ -173,7 +173,7 @@ public partial class AdminController(AppDbContext db) : ControllerBase
             acceptedOrders = await db.Orders.CountAsync(x => x.Status == OrderStatus.Accepted),
             pickupConfirmedOrders = await db.Orders.CountAsync(x => x.Status == OrderStatus.PickupConfirmed),
             pendingAppeals = await db.Appeals.CountAsync(x => x.Status == AppealStatus.Approved && !db.WalletTransactions.Any(t => t.BusinessType == "appeal_manual_compensation" && t.BusinessId == x.Id)),
-            openComplaints = await db.Complaints.CountAsync(x => x.Status != null && x.Status != "resolved"),
+            openComplaints = await db.Complaints.CountAsync(x => x.Status != null && x.Status != ComplaintStatus.Resolved),
             revenueRules = await db.RevenueSplitRules.CountAsync(),
             adminRoles = await db.AdminRoles.CountAsync()
         };
@@ -210,7 +210,7 @@ public partial class AdminController(AppDbContext db) : ControllerBase
             pendingAppealCompensations = await db.Appeals.CountAsync(x =>
                 x.Status == AppealStatus.Approved &&
                 !db.WalletTransactions.Any(t => t.BusinessType == "appeal_manual_compensation" && t.BusinessId == x.Id)),
-            openComplaints = await db.Complaints.CountAsync(x => x.Status != null && x.Status != "resolved")
+            openComplaints = await db.Complaints.CountAsync(x => x.Status != null && x.Status != ComplaintStatus.Resolved)
         };
 
         return Ok(data);

@@ -51,7 +51,7 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
         var user = await db.Users.FirstOrDefaultAsync(x => x.Id == userId);
 
         var items = await db.AppAnnouncements
-            .Where(x => x.Status == 1)
+            .Where(x => x.Status == AnnouncementStatus.Published)
             .Where(x => x.TargetScope != "login" || user != null)
             .Where(x => x.TargetScope != "staff" || (user != null && user.Role == UserRole.Staff))
             .OrderByDescending(x => x.IsPinned)
@@ -312,7 +312,7 @@ public partial class AppViewController(AppDbContext db, IPushNotificationService
     }
 
     [HttpPost("admin/announcements/{annId}/remind")]
-    public async Task<IActionResult> SuccessfulReminderSpot(int annId)
+    public async Task<IActionResult> RemindAnnouncement(int annId)
     {
         var (userId, error) = await GetCurrentUserIdAsync();
         if (error != null) return error;

@@ -156,7 +156,7 @@ public partial class ComplaintController(AppDbContext db) : ControllerBase
     [HttpGet("admin/tickets")]
     public async Task<IActionResult> GetAdminTickets([FromQuery] string? status = null)
     {
-        var (adminId, staffError) = await GetOnlineCustomerServiceAsync();
+        var (_, staffError) = await GetOnlineCustomerServiceAsync();
         if (staffError != null) return staffError;
 
         var ticketsQuery = db.Complaints.AsNoTracking();
@@ -192,7 +192,7 @@ public partial class ComplaintController(AppDbContext db) : ControllerBase
     [HttpGet("admin/all")]
     public async Task<IActionResult> GetAllComplaints([FromQuery] string? status = null)
     {
-        var (adminId, staffError) = await GetOnlineCustomerServiceAsync();
+        var (_, staffError) = await GetOnlineCustomerServiceAsync();
         if (staffError != null) return staffError;
 
         var query = db.Complaints.AsNoTracking();

@@ -50,7 +50,7 @@ public class FileController : ControllerBase
 
         var url = $"/uploads/{fileName}";
 
-        // Phase 2: track this upload in file_metadata (non-blocking on failure)
+        // Track this upload in file_metadata (non-blocking on failure)
         var userId = TryGetUserIdFromHttpContext(HttpContext);
         await FileMetadataWriter.RecordUploadAsync(
             HttpContext.RequestServices,
@@ -70,7 +70,7 @@ public class FileController : ControllerBase
         return claim != null && int.TryParse(claim.Value, out var id) ? id : null;
     }
 
-    // Phase 2: Dual-read — resolve a fileMetadataId to a signed/public URL.
+    // Dual-read — resolve a fileMetadataId to a signed/public URL.
     // Returns null if the id doesn't exist (so callers can fall back to raw fileId).
     public static async Task<string?> ResolveFileIdAsync(IServiceProvider services, int fileMetadataId)
     {
@@ -82,9 +82,8 @@ public class FileController : ControllerBase
 
         if (metadata.AccessLevel == "private")
         {
-            var signed = await metadataService.CreateSignedUrlAsync(
+            return await metadataService.CreateSignedUrlAsync(
                 fileMetadataId, userId: null, purpose: "download");
-            return signed;
         }
 
         return metadata.FileUrl;

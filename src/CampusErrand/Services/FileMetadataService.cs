@@ -65,17 +65,17 @@ public class FileMetadataService(AppDbContext db, IConfiguration configuration) 
         });
         await db.SaveChangesAsync(ct);
 
-        var apiKey = configuration["Jwt:Secret"] ?? throw new InvalidOperationException("Jwt:Secret is not configured");
-        var sig = Sign(metadata.FilePath, expiresAtUtc, apiKey);
+        var signingSecret = configuration["Jwt:Secret"] ?? throw new InvalidOperationException("Jwt:Secret is not configured");
+        var sig = Sign(metadata.FilePath, expiresAtUtc, signingSecret);
 
         // URL format matches existing UrlSigner: {path}?sign={expires}-{sig}
         return $"{metadata.FileUrl}?sign={new DateTimeOffset(expiresAtUtc).ToUnixTimeSeconds()}-{sig}";
     }
 
-    public static string Sign(string filePath, DateTime expiresAtUtc, string apiKey)
+    public static string Sign(string filePath, DateTime expiresAtUtc, string signingSecret)
     {
         var expires = new DateTimeOffset(expiresAtUtc).ToUnixTimeSeconds().ToString();
-        var raw = $"{filePath}{expires}{apiKey}";
+        var raw = $"{filePath}{expires}{signingSecret}";
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw)));
     }
 }
@@ -84,7 +84,7 @@ public class FileUrlSigner(IConfiguration configuration) : IFileUrlSigner
 {
     public string Sign(string filePath, DateTime expiresAtUtc)
     {
-        var apiKey = configuration["Jwt:Secret"] ?? throw new InvalidOperationException("Jwt:Secret is not configured");
-        return FileMetadataService.Sign(filePath, expiresAtUtc, apiKey);
+        var signingSecret = configuration["Jwt:Secret"] ?? throw new InvalidOperationException("Jwt:Secret is not configured");
+        return FileMetadataService.Sign(filePath, expiresAtUtc, signingSecret);
     }
 }

@@ -67,7 +67,7 @@ public class PaymentQueryWorker(
                 }
                 else if (result.Error != null)
                 {
-                    order.NextPayQueryAt = GetNextDelay(order.PayQueryCount);
+                    order.NextPayQueryAt = GetNextQueryAt(order.PayQueryCount);
                     order.UpdatedAt = now;
                 }
                 else
@@ -79,7 +79,7 @@ public class PaymentQueryWorker(
             catch (Exception ex)
             {
                 logger.LogError(ex, "订单 {OrderNo} 查询异常", order.OrderNo);
-                order.NextPayQueryAt = GetNextDelay(order.PayQueryCount);
+                order.NextPayQueryAt = GetNextQueryAt(order.PayQueryCount);
             }
 
             order.PayQueryCount++;
@@ -89,5 +89,5 @@ public class PaymentQueryWorker(
         logger.LogInformation("支付查询: {Paid} / {Failed} / {Total}", paidCount, failedCount, orders.Count);
     }
 
-    private DateTime GetNextDelay(int count) => DateTime.UtcNow.AddSeconds(Delays[Math.Min(count, Delays.Length - 1)]);
+    private DateTime GetNextQueryAt(int queryCount) => DateTime.UtcNow.AddSeconds(Delays[Math.Min(queryCount, Delays.Length - 1)]);
 }
