@@ -48,7 +48,7 @@ public class AppDbContext(DbContextOptions<AppDbContext> options) : DbContext(op
     public DbSet<Note> Notes => Set<Note>();
     public DbSet<ProductOrder> ProductOrders => Set<ProductOrder>();
     public DbSet<RefundEvent> RefundEvents => Set<RefundEvent>();
-    // Part C sets
+    // Cart and reward sets
     public DbSet<CartItem> CartItems => Set<CartItem>();
     public DbSet<RewardEarning> RewardEarnings => Set<RewardEarning>();
     public DbSet<RewardSettlement> RewardSettlements => Set<RewardSettlement>();

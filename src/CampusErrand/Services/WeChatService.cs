@@ -77,8 +77,8 @@ public class WeChatService : IWeChatService
 
         using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(plain));
         var root = doc.RootElement;
-        var phone = root.TryGetProperty("phoneNumber", out var p) ? p.GetString()
-                  : root.TryGetProperty("purePhoneNumber", out var pp) ? pp.GetString() : null;
+        var phone = root.TryGetProperty("phoneNumber", out var phoneNumber) ? phoneNumber.GetString()
+                  : root.TryGetProperty("purePhoneNumber", out var purePhoneNumber) ? purePhoneNumber.GetString() : null;
         if (string.IsNullOrEmpty(phone))
             throw new InvalidOperationException("decrypted data holds no phone number");
         return phone;

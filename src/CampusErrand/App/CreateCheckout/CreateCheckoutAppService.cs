@@ -4,6 +4,7 @@ using CampusErrand.Data;
 using CampusErrand.Models;
 using CampusErrand.Models.Dtos;
 using CampusErrand.Models.Extensions;
+using CampusErrand.Services;
 using Microsoft.EntityFrameworkCore;
 
 public static class CreateCheckoutAppService
@@ -44,7 +45,7 @@ public static class CreateCheckoutAppService
 
         var order = new Order
         {
-            OrderNo = NewOrderNo(),
+            OrderNo = OrderService.GenerateOrderNo(),
             OwnerId = buyerId,
             ShopId = shop.Id,
             OrderType = OrderType.Purchase,
@@ -64,7 +65,7 @@ public static class CreateCheckoutAppService
         {
             order.DeliveryOrder = new Order
             {
-                OrderNo = NewOrderNo(),
+                OrderNo = OrderService.GenerateOrderNo(),
                 OwnerId = buyerId,
                 OrderType = OrderType.Errand,
                 Status = OrderStatus.Pending,
@@ -87,7 +88,4 @@ public static class CreateCheckoutAppService
         }
         return order;
     }
-
-    private static string NewOrderNo() =>
-        DateTime.UtcNow.ToString("yyyyMMddHHmmss") + Random.Shared.Next(100000, 999999).ToString();
 }

@@ -34,8 +34,8 @@ public static class GetOrdersSummaryAppService
             query = query.Where(o => o.ShopId == shopId);
         }
 
-        var page = int.TryParse(parameters["page"], out var p) && p > 0 ? p : 1;
-        var pageSize = int.TryParse(parameters["pageSize"], out var s) && s > 0 ? Math.Min(s, 100) : 20;
+        var page = int.TryParse(parameters["page"], out var requestedPage) && requestedPage > 0 ? requestedPage : 1;
+        var pageSize = int.TryParse(parameters["pageSize"], out var requestedSize) && requestedSize > 0 ? Math.Min(requestedSize, 100) : 20;
 
         var orders = await query
             .OrderByDescending(o => o.CreatedAt)
