@@ -22,7 +22,7 @@ public sealed class AppFixture : IDisposable
     public WebApplicationFactory<Program> Factory { get; }
     public string StubUrl { get; }
     private readonly Process _stub;
-    private static int _ip;
+    private static int _clientCount;
 
     public AppFixture()
     {
@@ -33,9 +33,9 @@ public sealed class AppFixture : IDisposable
         _stub = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(root, "stubs", "wechat_stub.py")} {port}"))!;
         for (var i = 0; i < 50 && !Listening(port); i++) Thread.Sleep(100);
 
-        var db = "campus_test_" + Guid.NewGuid().ToString("N")[..10];
+        var database = "campus_test_" + Guid.NewGuid().ToString("N")[..10];
         Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection",
-            $"Server=127.0.0.1;Port=3306;Database={db};User=campus;Password=campus;");
+            $"Server=127.0.0.1;Port=3306;Database={database};User=campus;Password=campus;");
         Environment.SetEnvironmentVariable("WeChat__BaseUrl", StubUrl);
         Environment.SetEnvironmentVariable("Upload__Directory", "uploads-test");
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
@@ -46,7 +46,7 @@ public sealed class AppFixture : IDisposable
     /// <summary>A client whose requests come from an address of its own (the rate limit counts per client).</summary>
     public HttpClient Client(string? token = null)
     {
-        var client = Factory.CreateDefaultClient(new ClientAddressHandler($"10.0.{Interlocked.Increment(ref _ip) / 250}.{_ip % 250 + 1}"));
+        var client = Factory.CreateDefaultClient(new ClientAddressHandler($"10.0.{Interlocked.Increment(ref _clientCount) / 250}.{_clientCount % 250 + 1}"));
         if (token != null) client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return client;
     }
@@ -95,10 +95,10 @@ public sealed class AppFixture : IDisposable
 
     private static int FreePort()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
         return port;
     }
 

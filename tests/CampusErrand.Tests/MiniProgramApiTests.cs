@@ -255,8 +255,8 @@ public class MiniProgramApiTests(AppFixture app)
         var overview = await c.Get("/api/earnings");
         Assert.Equal((4.5m, 0m), (overview.Dec("frozenAmount"), overview.Dec("availableAmount")));
         Assert.Equal("Frozen", (await c.Get("/api/earnings/records"))[0].Str("status"));
-        object W(decimal amount, string method = "WeChat", string qr = "/qr.png") => new { amount, paymentMethod = method, qrCodeImage = qr };
-        foreach (var bad in new[] { W(0.5m), W(1.005m), W(2, "Cash"), W(2, qr: " "), W(2) })
+        object WithdrawBody(decimal amount, string method = "WeChat", string qr = "/qr.png") => new { amount, paymentMethod = method, qrCodeImage = qr };
+        foreach (var bad in new[] { WithdrawBody(0.5m), WithdrawBody(1.005m), WithdrawBody(2, "Cash"), WithdrawBody(2, qr: " "), WithdrawBody(2) })
             await c.Post("/api/earnings/withdraw", bad).Json(BadRequest);
         Assert.Equal(0, (await c.Get("/api/earnings/withdrawals")).GetArrayLength());
     }

@@ -128,9 +128,9 @@ internal static class Steps
     /// <summary>Checks the status code (showing the answer if it differs) and returns the JSON body.</summary>
     public static async Task<JsonElement> Json(this Task<HttpResponseMessage> call, HttpStatusCode expected = HttpStatusCode.OK)
     {
-        var r = await call;
-        var text = await r.Content.ReadAsStringAsync();
-        Assert.True(r.StatusCode == expected, $"{r.RequestMessage!.Method} {r.RequestMessage.RequestUri} → {(int)r.StatusCode} {text}");
+        var response = await call;
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == expected, $"{response.RequestMessage!.Method} {response.RequestMessage.RequestUri} → {(int)response.StatusCode} {text}");
         return text.Length > 0 ? JsonDocument.Parse(text).RootElement : default;
     }
 
