@@ -400,7 +400,7 @@ using Services = CampusErrand.Services;
                 }
 
                 // 生成订单编号
-                var orderNo = DateTime.UtcNow.ToString("yyyyMMddHHmmss") + Random.Shared.Next(100000, 999999).ToString();
+                var orderNo = Services.OrderService.GenerateOrderNo();
 
                 var order = new Order
                 {
